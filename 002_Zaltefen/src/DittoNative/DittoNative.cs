@@ -19,6 +19,9 @@ namespace DittoNative
 		private ulong localTimestamp;
 		private float cpuUsage;
 		private StatsReportNode[] nodes;
+		private bool hasPTP;
+		private long ptpDrift;
+		private long ptpTravelTime;
 
 		public StatsReport()
         {
@@ -27,6 +30,9 @@ namespace DittoNative
             localTimestamp = 0;
             cpuUsage = 0.0f;
             nodes = new StatsReportNode[0];
+            hasPTP = false;
+            ptpDrift = 0;
+            ptpTravelTime = 0;
         }
 
         public ulong LocalTimeSeconds {get {return localTimeSeconds;} set {localTimeSeconds=value;}}
@@ -34,6 +40,9 @@ namespace DittoNative
         public ulong LocalTimestamp {get {return localTimestamp;} set {localTimestamp=value;}}
         public float CPUUsage {get {return cpuUsage;} set {cpuUsage=value;}}
 	    public StatsReportNode[] Nodes {get {return nodes;} set {nodes=value;}}
+        public bool HasPTP {get {return hasPTP;} set {hasPTP=value;}}
+        public long PTPDrift {get {return ptpDrift;} set {ptpDrift=value;}}
+        public long PTPTravelTime {get {return ptpTravelTime;} set {ptpTravelTime=value;}}
  
 	}
 
@@ -60,6 +69,18 @@ namespace DittoNative
 		/// Position within FrameLifetimeSnapshot; it is not bounds-checked against the array.
 		/// </summary>
 		private ulong frameLifetimeSnapshotIndex;
+		private float recvBytesPerSecond;
+		private float recvFramesPerSecond;
+		private float announcesPerSecond;
+		private float decodesPerSecond;
+		private ulong decryptLatency;
+		private ulong announceLatency;
+		private ulong decodeLatency;
+		private ulong decryptAnnounceLatency;
+		private ulong decryptDecodeLatency;
+		private ulong encryptLatency;
+		private ulong transmitLatency;
+		private ulong grabScreenToTransmitLatency;
 
 		public StatsReportNode()
         {
@@ -78,6 +99,18 @@ namespace DittoNative
             latencyGrabScreenToQueue = 0;
             frameLifetimeSnapshot = new ulong[0];
             frameLifetimeSnapshotIndex = 0;
+            recvBytesPerSecond = 0.0f;
+            recvFramesPerSecond = 0.0f;
+            announcesPerSecond = 0.0f;
+            decodesPerSecond = 0.0f;
+            decryptLatency = 0;
+            announceLatency = 0;
+            decodeLatency = 0;
+            decryptAnnounceLatency = 0;
+            decryptDecodeLatency = 0;
+            encryptLatency = 0;
+            transmitLatency = 0;
+            grabScreenToTransmitLatency = 0;
         }
 
         public string Label {get {return label;} set {label=value;}}
@@ -95,6 +128,18 @@ namespace DittoNative
         public ulong GrabScreenToQueueLatency {get {return latencyGrabScreenToQueue;} set {latencyGrabScreenToQueue=value;}}
         public ulong[] FrameLifetimeSnapshot {get {return frameLifetimeSnapshot;} set {frameLifetimeSnapshot=value;}}
         public ulong FrameLifetimeSnapshotIndex {get {return frameLifetimeSnapshotIndex;} set {frameLifetimeSnapshotIndex=value;}}
+        public float RecvBytesPerSecond {get {return recvBytesPerSecond;} set {recvBytesPerSecond=value;}}
+        public float RecvFramesPerSecond {get {return recvFramesPerSecond;} set {recvFramesPerSecond=value;}}
+        public float AnnouncesPerSecond {get {return announcesPerSecond;} set {announcesPerSecond=value;}}
+        public float DecodesPerSecond {get {return decodesPerSecond;} set {decodesPerSecond=value;}}
+        public ulong DecryptLatency {get {return decryptLatency;} set {decryptLatency=value;}}
+        public ulong AnnounceLatency {get {return announceLatency;} set {announceLatency=value;}}
+        public ulong DecodeLatency {get {return decodeLatency;} set {decodeLatency=value;}}
+        public ulong DecryptAnnounceLatency {get {return decryptAnnounceLatency;} set {decryptAnnounceLatency=value;}}
+        public ulong DecryptDecodeLatency {get {return decryptDecodeLatency;} set {decryptDecodeLatency=value;}}
+        public ulong EncryptLatency {get {return encryptLatency;} set {encryptLatency=value;}}
+        public ulong TransmitLatency {get {return transmitLatency;} set {transmitLatency=value;}}
+        public ulong GrabScreenToTransmitLatency {get {return grabScreenToTransmitLatency;} set {grabScreenToTransmitLatency=value;}}
 	}
 
     /// <summary>
@@ -428,6 +473,435 @@ namespace DittoNative
 
         unsafe public void SetVolumeLevel(float volumeLevel) {
             Module1.DTSenderControllerSetVolumeLevel(controller, volumeLevel);
+        }
+
+        /// <summary>
+        /// Creates the native controllers with this instance as their context; the log and the
+        /// key-value store go to the Ditto folder under the local (or roaming) application data.
+        /// </summary>
+        unsafe public void Setup(bool useRoamingFolder, bool isInstalled)
+        {
+            voidContextHandle = GCHandle.Alloc(this);
+            void* context = GCHandle.ToIntPtr(voidContextHandle).ToPointer();
+            string folder = System.IO.Path.Combine(Environment.GetFolderPath(useRoamingFolder ? Environment.SpecialFolder.ApplicationData : Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Ditto");
+            var folderStr = Module1.ToNativeString(folder);
+            currentDevices = new List<SQMDNSService>();
+            configDevices = new List<SQMDNSService>();
+            controller = Module1.DTSenderControllerCreate(context, senderHandlers, folderStr, isInstalled);
+            Module1.SQObjectRelease(folderStr);
+            configController = Module1.DTConfigControllerCreate(controller, configHandlers);
+            audioCaptureMethod = Module1.APAudioWinCaptureCreate();
+        }
+
+        /// <summary>
+        /// Disconnects, releases the native controllers and frees the context handle.
+        /// </summary>
+        unsafe public void Teardown()
+        {
+            if (controller == null)
+            {
+                return;
+            }
+            Module1.DTSenderControllerDisconnectFromAllDevices(controller);
+            Module1.DTConfigControllerRelease(configController);
+            Module1.DTSenderControllerRelease(controller);
+            Module1.APVideoWindowsCaptureRelease(captureMethod);
+            Module1.APAudioWinCaptureRelease(audioCaptureMethod);
+            controller = null;
+            configController = null;
+            captureMethod = null;
+            audioCaptureMethod = null;
+            voidContextHandle.Free();
+        }
+
+        unsafe private static DittoNative FromContext(void* context)
+        {
+            return (DittoNative)GCHandle.FromIntPtr(new IntPtr(context)).Target;
+        }
+
+        /// <summary>
+        /// The listed wrapper of a native device: the endpoint list first, then the config list.
+        /// </summary>
+        unsafe private SQMDNSService ListedDevice(__APDevice* device)
+        {
+            return GetDeviceWithNativeDevice(device) ?? GetConfigDeviceWithNativeDevice(device);
+        }
+
+        unsafe private static readonly _DTSenderControllerCallbacks senderHandlers = new _DTSenderControllerCallbacks
+        {
+            didConnect = (context, device) => { var self = FromContext(context); self.senderCallback?.DTNativeDidConnectCallback(self.ListedDevice(device)); },
+            didDisconnect = (context, device) => { var self = FromContext(context); self.senderCallback?.DTNativeDidDisconnectCallback(self.ListedDevice(device)); },
+            wantsPassword = (context, device) => { var self = FromContext(context); self.senderCallback?.DTNativeWantsPasswordCallback(self.ListedDevice(device)); },
+            displayError = (context, errorType, device) => { var self = FromContext(context); self.senderCallback?.DTNativeDisplayErrorCallback((DTNativeErrorType)errorType, self.ListedDevice(device)); },
+            lostContent = (context, message) => FromContext(context).senderCallback?.DTNativeLostContentCallback(Module1.FromNativeString(message)),
+            negotiationsError = (context, message) => FromContext(context).senderCallback?.DTNativeHasNegotiationsError(Module1.FromNativeString(message)),
+            statsCaptureUUID = (context, uuid) => FromContext(context).senderCallback?.DTNativeHasStatsCaptureUUID(Module1.FromNativeString(uuid)),
+            notificationResponse = (context, response) => FromContext(context).senderCallback?.DTNativeDidReceiveNotificationResponseCallback(response),
+            annotationWindowDidEscape = (context) => FromContext(context).senderCallback?.DTNativeAnnotationWindowDidEscape(),
+            audioDeviceListChanged = (context) => FromContext(context).senderCallback?.DTNativeAudioDeviceListChangedCallback(),
+            vadDeviceAdded = (context) => FromContext(context).senderCallback?.DTNativeAudioZaltefenVADDeviceAddedCallback(),
+            vadDeviceRemoved = (context) => FromContext(context).senderCallback?.DTNativeAudioZaltefenVADDeviceRemovedCallback(),
+            mediaFinishedPlaying = (context) => FromContext(context).senderCallback?.DTNativeMediaFinishedPlayingCallback(),
+            statsReport = (context, report) => FromContext(context).senderCallback?.DTNativeHasStatsCaptureReport(ToStatsReport(report)),
+            statusChanged = (context, status) => FromContext(context).senderCallback?.DTNativeStatusChangedCallback((WinDTSenderStatus)status),
+            mediaError = (context, error) => FromContext(context).senderCallback?.DTNativeMediaHasErrorCallback((DTYouTubeMediaError)error),
+            finishedResolvingYouTubeLink = (context, error) => FromContext(context).senderCallback?.DTNativeFinishedResolvingYouTubeLinkCallback((DTYouTubeMediaError)error),
+            showNotification = (context, title, message, tag) => FromContext(context).senderCallback?.DTNativeShowNotificationCallback(Module1.FromNativeString(title), Module1.FromNativeString(message), tag),
+            mediaUpdated = (context, rate, duration, position) => FromContext(context).senderCallback?.DTNativeMediaUpdatedCallback(rate, duration, position),
+        };
+
+        unsafe private static readonly _DTConfigControllerCallbacks configHandlers = new _DTConfigControllerCallbacks
+        {
+            configFailed = (context, statusCode) => FromContext(context).configCallback?.DTNativeConfigRetrievalFailed(statusCode),
+            configSucceeded = (context) => FromContext(context).configCallback?.DTNativeConfigRetrievalSucceeded(),
+            finishedQueries = (context, allQueriesFailed) => FromContext(context).configCallback?.DTNativeFinishedQueriesCallback(allQueriesFailed),
+            queryFailed = (context, address, connectionType, friendlyName) => FromContext(context).configCallback?.DTNativeQueryDidFail(Module1.FromNativeString(address), (WinDTSenderQueryConnectionType)connectionType),
+            querySucceeded = (context, address, connectionType, friendlyName) => FromContext(context).configCallback?.DTNativeQueryDidSucceed(Module1.FromNativeString(address), (WinDTSenderQueryConnectionType)connectionType, Module1.FromNativeString(friendlyName)),
+            verifiedDevice = (context, device) =>
+            {
+                var self = FromContext(context);
+                SQMDNSService verified = self.GetConfigDeviceWithNativeDevice(device);
+                if (verified == null)
+                {
+                    verified = self.GetDeviceWithNativeDevice(device) ?? new SQMDNSService(device);
+                    self.configDevices.Add(verified);
+                }
+                self.configCallback?.DTNativeHasVerifiedDevice(verified);
+            },
+        };
+
+        unsafe private static StatsReport ToStatsReport(_DTStatsReport* native)
+        {
+            StatsReport report = new StatsReport();
+            report.LocalTimeSeconds = native->localTimeSeconds;
+            report.LocalTimeMicroseconds = native->localTimeMicroseconds;
+            report.LocalTimestamp = native->localTimestamp;
+            report.CPUUsage = native->cpuUsage;
+            report.HasPTP = native->hasPTP != 0;
+            report.PTPDrift = native->ptpDrift;
+            report.PTPTravelTime = native->ptpTravelTime;
+            report.Nodes = new StatsReportNode[native->nodeCount];
+            for (int i = 0; i < native->nodeCount; ++i)
+            {
+                _DTStatsReportNode* n = &native->nodes[i];
+                StatsReportNode node = new StatsReportNode();
+                node.Label = Module1.FromNativeString(n->label);
+                node.SendBytesPerSecond = n->sendBytesPerSecond;
+                node.SendFramesPerSecond = n->sendFramesPerSecond;
+                node.EncoderSubmissionsPerSecond = n->encoderSubmissionsPerSecond;
+                node.CaptureEnqueuesPerSecond = n->captureEnqueuesPerSecond;
+                node.CaptureDequeuesPerSecond = n->captureDequeuesPerSecond;
+                node.RecvBytesPerSecond = n->recvBytesPerSecond;
+                node.RecvFramesPerSecond = n->recvFramesPerSecond;
+                node.AnnouncesPerSecond = n->announcesPerSecond;
+                node.DecodesPerSecond = n->decodesPerSecond;
+                node.GrabScreenLatency = n->grabScreenLatency;
+                node.ScaleLatency = n->scaleLatency;
+                node.ColorConvertLatency = n->colorConvertLatency;
+                node.EncodeLatency = n->encodeLatency;
+                node.QueueLatency = n->queueLatency;
+                node.GrabScreenToEncodeLatency = n->grabScreenToEncodeLatency;
+                node.GrabScreenToQueueLatency = n->grabScreenToQueueLatency;
+                node.DecryptLatency = n->decryptLatency;
+                node.AnnounceLatency = n->announceLatency;
+                node.DecodeLatency = n->decodeLatency;
+                node.DecryptAnnounceLatency = n->decryptAnnounceLatency;
+                node.DecryptDecodeLatency = n->decryptDecodeLatency;
+                node.EncryptLatency = n->encryptLatency;
+                node.TransmitLatency = n->transmitLatency;
+                node.GrabScreenToTransmitLatency = n->grabScreenToTransmitLatency;
+                node.FrameLifetimeSnapshot = new ulong[n->frameLifetimeSnapshotCount];
+                for (int f = 0; f < n->frameLifetimeSnapshotCount; ++f)
+                {
+                    node.FrameLifetimeSnapshot[f] = n->frameLifetimeSnapshot[f];
+                }
+                node.FrameLifetimeSnapshotIndex = n->frameLifetimeSnapshotIndex;
+                report.Nodes[i] = node;
+            }
+            return report;
+        }
+
+        /// <summary>
+        /// The room's reachable receivers, as the same wrappers the lists already hold.
+        /// </summary>
+        unsafe public List<SQMDNSService> GetEndpointsList()
+        {
+            int count = 0;
+            __APDevice** endpoints = Module1.DTSenderControllerCopyEndpoints(controller, &count);
+            List<SQMDNSService> devices = new List<SQMDNSService>();
+            for (int i = 0; i < count; ++i)
+            {
+                devices.Add(ListedDevice(endpoints[i]) ?? new SQMDNSService(endpoints[i]));
+                Module1.APDeviceRelease(endpoints[i]);
+            }
+            Module1.DeleteArray(endpoints);
+            currentDevices = devices;
+            return new List<SQMDNSService>(devices);
+        }
+
+        unsafe public void SetDeviceToSpecificConnect(SQMDNSService device, bool specificConnect)
+        {
+            Module1.APDeviceSetSpecificConnect(device.nativeDevice, specificConnect);
+        }
+
+        unsafe public void SetAllDevicesToSpecificConnect(bool specificConnect)
+        {
+            Module1.DTSenderControllerSetAllDevicesToSpecificConnect(controller, specificConnect);
+        }
+
+        unsafe public void ConnectToSpecificDevices()
+        {
+            Module1.DTSenderControllerConnectToSpecificDevices(controller);
+        }
+
+        unsafe public int GetConnectedDeviceCount()
+        {
+            return Module1.DTSenderControllerGetConnectedDeviceCount(controller);
+        }
+
+        unsafe public bool IsOneOrMoreReceiversNotFound()
+        {
+            return Module1.DTSenderControllerIsOneOrMoreReceiversNotFound(controller);
+        }
+
+        unsafe public bool ParseConfigInfo(byte[] configInfo)
+        {
+            fixed (byte* bytes = configInfo)
+            {
+                return Module1.DTSenderControllerParseConfigInfo(controller, bytes, configInfo.Length);
+            }
+        }
+
+        unsafe public void SetAPIUseHttps(bool useHttps)
+        {
+            Module1.DTSenderControllerSetApiUseHttps(controller, useHttps);
+        }
+
+        /// <summary>
+        /// Newest first; each holds "rc" (the code) and "rn" (the room name).
+        /// </summary>
+        unsafe public List<Dictionary<string, string>> GetRecentRoomCodes()
+        {
+            return FromNativeList(Module1.DTSenderControllerGetRecentRoomCodes(controller));
+        }
+
+        unsafe public void ClearRecentRoomCodes()
+        {
+            Module1.DTSenderControllerClearRecentRoomCodes(controller);
+        }
+
+        unsafe private static List<Dictionary<string, string>> FromNativeList(_SQString* list)
+        {
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(Module1.FromNativeString(list));
+        }
+
+        unsafe public string GetUUIDString()
+        {
+            return Module1.FromNativeString(Module1.DTSenderControllerGetUUIDString(controller));
+        }
+
+        unsafe public void SetResponseForNotification(int tag, int response)
+        {
+            Module1.DTSenderControllerSetResponseForNotification(controller, tag, response);
+        }
+
+        unsafe public void ActivateLogCollectionNotification()
+        {
+            Module1.DTSenderControllerActivateLogCollectionNotification(controller);
+        }
+
+        unsafe public bool GetLogCollectionResponse()
+        {
+            return Module1.DTSenderControllerGetLogCollectionResponse(controller);
+        }
+
+        unsafe public bool GetIsOverridingLogCollectionDataUsage()
+        {
+            return Module1.DTSenderControllerGetIsOverridingLogCollectionDataUsage(controller);
+        }
+
+        /// <summary>
+        /// Makes a new capture method only when the source or cursor choice changed.
+        /// </summary>
+        unsafe private void UpdateCaptureMethod(SQCaptureType captureType, int displayIndex, HWND__* application, bool renderCursor)
+        {
+            if (captureMethod != null && captureType == lastCaptureType && displayIndex == lastSelectedDisplayIndex && application == lastSelectedApplication && renderCursor == lastShouldRenderCursor)
+            {
+                return;
+            }
+            Module1.APVideoWindowsCaptureRelease(captureMethod);
+            captureMethod = Module1.APVideoWindowsCaptureCreate((int)captureType, displayIndex, application, renderCursor, lastUseClassicDesktopCapture);
+            lastCaptureType = captureType;
+            lastSelectedDisplayIndex = displayIndex;
+            lastSelectedApplication = application;
+            lastShouldRenderCursor = renderCursor;
+            Module1.DTSenderControllerSetVideoCapture(controller, captureMethod, audioCaptureMethod);
+        }
+
+        /// <summary>
+        /// False, with the selection left as it was, for an index the display list doesn't hold.
+        /// </summary>
+        unsafe public bool SetSelectedDisplay(int displayIndex, bool renderCursor)
+        {
+            APDisplayItems.UpdateDisplays();
+            if (displayIndex < 0 || displayIndex >= APDisplayItems.GlobalMonitorCount())
+            {
+                Logger.W("DittoNative", "No display at index " + displayIndex);
+                return false;
+            }
+            tagRECT rect = APDisplayItems.RectForMonitorAtIndex(displayIndex);
+            lastActiveRect = new APRect(rect.left, rect.top, rect.right, rect.bottom);
+            UpdateCaptureMethod(SQCaptureType.SQCaptureTypeDisplay, displayIndex, null, renderCursor);
+            return true;
+        }
+
+        unsafe public void SetSelectedApplication(int hwnd, bool renderCursor)
+        {
+            lastActiveRect = new APRect();
+            UpdateCaptureMethod(SQCaptureType.SQCaptureTypeApplication, -1, (HWND__*)hwnd, renderCursor);
+        }
+
+        unsafe public void SetExtendedDesktop()
+        {
+            lastActiveRect = new APRect();
+            UpdateCaptureMethod(SQCaptureType.SQCaptureTypeExtendedDesktop, -1, null, lastShouldRenderCursor);
+        }
+
+        public bool DoesSQExtFramebufferDriverExist()
+        {
+            return Module1.SQExtFramebufferDriverExists();
+        }
+
+        unsafe public bool IsExtendedDesktopAllowed()
+        {
+            return Module1.DTSenderControllerIsExtendedDesktopAllowed(controller);
+        }
+
+        /// <summary>
+        /// False for a link that isn't a YouTube video; GetYouTubeLinkHandlerStatus tells why.
+        /// </summary>
+        unsafe public bool ResolveYouTubeLink(string link)
+        {
+            var linkStr = Module1.ToNativeString(link);
+            bool resolved = Module1.DTSenderControllerResolveYouTubeLink(controller, linkStr);
+            Module1.SQObjectRelease(linkStr);
+            return resolved;
+        }
+
+        unsafe public DTYouTubeMediaError GetYouTubeLinkHandlerStatus()
+        {
+            return (DTYouTubeMediaError)Module1.DTSenderControllerGetYouTubeLinkHandlerStatus(controller);
+        }
+
+        unsafe public string GetYouTubeLinkTitle()
+        {
+            return Module1.FromNativeString(Module1.DTSenderControllerGetYouTubeLinkTitle(controller));
+        }
+
+        unsafe public string GetYouTubeLinkAuthor()
+        {
+            return Module1.FromNativeString(Module1.DTSenderControllerGetYouTubeLinkAuthor(controller));
+        }
+
+        unsafe public string GetYouTubeLinkThumbnailUrl()
+        {
+            return Module1.FromNativeString(Module1.DTSenderControllerGetYouTubeLinkThumbnailUrl(controller));
+        }
+
+        unsafe public double GetYouTubeLinkDuration()
+        {
+            return Module1.DTSenderControllerGetYouTubeLinkDuration(controller);
+        }
+
+        unsafe public bool GetIsYouTubeLinkLiveVideo()
+        {
+            return Module1.DTSenderControllerGetIsYouTubeLinkLiveVideo(controller);
+        }
+
+        /// <summary>
+        /// Newest first; each holds "title" and "url".
+        /// </summary>
+        unsafe public List<Dictionary<string, string>> GetRecentYouTubeLinks()
+        {
+            return FromNativeList(Module1.DTSenderControllerGetRecentYouTubeLinks(controller));
+        }
+
+        unsafe public void ClearRecentYouTubeLinks()
+        {
+            Module1.DTSenderControllerClearRecentYouTubeLinks(controller);
+        }
+
+        unsafe public bool DoReceiversSupportYouTubePlayback()
+        {
+            return Module1.DTSenderControllerDoReceiversSupportYouTubePlayback(controller);
+        }
+
+        unsafe public bool GetIsMediaOnly()
+        {
+            return Module1.DTSenderControllerGetIsMediaOnly(controller);
+        }
+
+        unsafe public void SetIsMediaOnly(bool isMediaOnly)
+        {
+            Module1.DTSenderControllerSetIsMediaOnly(controller, isMediaOnly);
+        }
+
+        unsafe public void SetMediaRate(double rate)
+        {
+            Module1.DTSenderControllerSetMediaRate(controller, rate);
+        }
+
+        unsafe public void SetMediaPosition(double position)
+        {
+            Module1.DTSenderControllerSetMediaPosition(controller, position);
+        }
+
+        unsafe public string DTMediaErrorString(int error)
+        {
+            return Module1.FromNativeString(Module1.DTMediaErrorString(error));
+        }
+
+        /// <summary>
+        /// Null when the virtual audio device is not installed.
+        /// </summary>
+        unsafe public string GetZaltefenVADDeviceId()
+        {
+            return Module1.FromNativeString(Module1.APAudioGetZaltefenVADDeviceId());
+        }
+
+        /// <summary>
+        /// Tool 0 puts the annotation overlay away; the native side keeps tool and colours.
+        /// </summary>
+        unsafe public void SetAnnotationTool(int tool)
+        {
+            Module1.DTSenderControllerSetAnnotationTool(controller, tool);
+        }
+
+        unsafe public void SetAnnotationStrokeColor(string color)
+        {
+            var colorStr = Module1.ToNativeString(color);
+            Module1.DTSenderControllerSetAnnotationStrokeColor(controller, colorStr);
+            Module1.SQObjectRelease(colorStr);
+        }
+
+        unsafe public void SetAnnotationFillColor(string color)
+        {
+            var colorStr = Module1.ToNativeString(color);
+            Module1.DTSenderControllerSetAnnotationFillColor(controller, colorStr);
+            Module1.SQObjectRelease(colorStr);
+        }
+
+        unsafe public void ClearAnnotations()
+        {
+            Module1.DTSenderControllerClearAnnotations(controller);
+        }
+
+        /// <summary>
+        /// Captures the latest stats report; its id comes back through DTNativeHasStatsCaptureUUID.
+        /// </summary>
+        unsafe public void CaptureStatsReport()
+        {
+            Module1.DTSenderControllerCaptureStats(controller);
         }
 
         };

@@ -23,6 +23,25 @@ namespace Zaltefen
         private int rectTop;
         private int rectBottom;
 
+        /// <summary>
+        /// Fills the snapshot from the native display list as of its last update.
+        /// </summary>
+        unsafe internal APDisplay(int index)
+        {
+            int width, height;
+            tagRECT rect = APDisplayItems.RectForMonitorAtIndex(index);
+            APDisplayItems.ResolutionForMonitorAtIndex(index, &width, &height);
+            this.name = Module1.FromNativeString(Module1.APDisplayItemsNameForMonitorAtIndex(index));
+            this.monitor = APDisplayItems.HandleForMonitorAtIndex(index);
+            this.displayIndex = index;
+            this.resolutionWidth = width;
+            this.resolutionHeight = height;
+            this.rectLeft = rect.left;
+            this.rectTop = rect.top;
+            this.rectRight = rect.right;
+            this.rectBottom = rect.bottom;
+        }
+
         public string Name {get {return this.name;} }
         /// <summary>
         /// A raw native monitor handle that this class never releases.

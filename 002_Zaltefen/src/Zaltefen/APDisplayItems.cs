@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Zaltefen;
 
@@ -63,6 +64,36 @@ namespace Zaltefen
         unsafe public static void GetExcludeList(int* winCount, void** winList, HWND__* selectedApp, int hideHostProcess) {
             bool hideHost = hideHostProcess!=0;
             Module1.APDisplayItemsGetExcludeList(winCount, winList, selectedApp, hideHost);
+        }
+
+        /// <summary>
+        /// Updates the native list and returns one snapshot per monitor.
+        /// </summary>
+        public static List<APDisplay> GetDisplays() {
+            UpdateDisplays();
+            List<APDisplay> displays = new List<APDisplay>();
+            for (int i = 0; i < GlobalMonitorCount(); ++i) {
+                displays.Add(new APDisplay(i));
+            }
+            return displays;
+        }
+
+        /// <summary>
+        /// Applications with a main window, each with its windows as children.
+        /// </summary>
+        unsafe public static List<APApplication> GetApplications(bool logAppList) {
+            int count = 0;
+            Native.APApplication* list = Module1.APDisplayItemsCopyApplications(&count);
+            List<APApplication> applications = new List<APApplication>();
+            for (int i = 0; i < count; ++i) {
+                APApplication application = new APApplication(&list[i]);
+                applications.Add(application);
+                if (logAppList) {
+                    Logger.V("APDisplayItems", "Application: " + application.Name + " (" + application.ProcessID + "), " + application.Children.Count + " window(s)");
+                }
+            }
+            Module1.APDisplayItemsReleaseApplications(list, count);
+            return applications;
         }
     }
 }

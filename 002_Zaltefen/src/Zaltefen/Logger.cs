@@ -9,27 +9,27 @@ namespace Zaltefen
     /// </summary>
     public class Logger
     {
-        public static void Debug(string tag, string message)
+        public static void D(string tag, string message)
         {
             LogMessage (LogLevel.D, tag, message);
         }
 
-        public static void Error(string tag, string message)
+        public static void E(string tag, string message)
         {
             LogMessage(LogLevel.E, tag, message);
         }
 
-        public static void Info(string tag, string message)
+        public static void I(string tag, string message)
         {
             LogMessage(LogLevel.I, tag, message);
         }
 
-        public static void Verbose(string tag, string message)
+        public static void V(string tag, string message)
         {
             LogMessage(LogLevel.V, tag, message);
         }
 
-        public static void Warning(string tag, string message)
+        public static void W(string tag, string message)
         {
             LogMessage(LogLevel.W, tag, message);
         }

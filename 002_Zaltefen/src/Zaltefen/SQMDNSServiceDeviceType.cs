@@ -1,0 +1,16 @@
+namespace Zaltefen
+{
+    public enum SQMDNSServiceDeviceType
+    {
+        SQMDNSServiceDeviceTypeUnknown,
+        SQMDNSServiceDeviceTypeAppleTV,
+        SQMDNSServiceDeviceTypeChromecast,
+        SQMDNSServiceDeviceTypeIMac,
+        SQMDNSServiceDeviceTypeAndroid,
+        SQMDNSServiceDeviceTypeMacbook,
+        SQMDNSServiceDeviceTypeMacMini,
+        SQMDNSServiceDeviceTypeMacPro,
+        SQMDNSServiceDeviceTypePC,
+        SQMDNSServiceDeviceTypeQuickConnect,
+    }
+}

@@ -44,6 +44,7 @@ internal static unsafe partial class Module1
         public Thread Worker;
         public Timer Ticker;
         public MediaState Media = new MediaState();
+        public List<string> StatsCapture;
         public CaptureState Capture = new CaptureState();
         public AnnotationState Annotation = new AnnotationState();
         public bool VadPresent;
@@ -245,7 +246,8 @@ internal static unsafe partial class Module1
             info.SSPQueryFailed = !((bool?)entry["online"] ?? true);
             engine.Receivers.Add((IntPtr)device);
         }
-        Customization = room["customization"] as JObject ?? new JObject();
+        Customization = DefaultCustomization();
+        Customization.Merge(room["customization"] as JObject ?? new JObject());
     }
 
     static readonly string[] deviceTypeNames = { "Unknown", "AppleTV", "Chromecast", "IMac", "Android", "Macbook", "MacMini", "MacPro", "PC", "QuickConnect" };
@@ -353,7 +355,21 @@ internal static unsafe partial class Module1
 
     // ---- customization (global, from the last room) ----
 
-    static JObject Customization = new JObject();
+    static JObject Customization = DefaultCustomization();
+
+    /// <summary>What the engine shows before a room brings its own.</summary>
+    static JObject DefaultCustomization()
+    {
+        return new JObject
+        {
+            ["backgroundColorBegin"] = "#1BCFC9",
+            ["backgroundColorEnd"] = "#0E8C88",
+            ["backgroundColorOffset"] = 0.0,
+            ["highlightColor"] = "#1BCFC9",
+            ["connectText"] = "Enter the room code shown on the screen",
+            ["connectTextColor"] = "#FFFFFF",
+        };
+    }
 
     static sbyte* CustomizationString(string key) { return BorrowCString("customization" + key, (string)Customization[key] ?? ""); }
     public static sbyte* DTCustomizationGetBrandingBackgroundColorBegin() { return CustomizationString("backgroundColorBegin"); }

@@ -8,9 +8,10 @@
 // - YouTube: nothing is fetched. A watch, youtu.be, shorts or embed link is accepted and what the
 //   link holds is used: the video id is the title, the author is "YouTube", the thumbnail is the
 //   id's image address; with no duration to be had every video plays as 10 minutes.
-// - Stats: a report a second while sharing, with the time and this process's CPU use; nothing is
-//   encoded or sent, so rates and latencies are 0. A capture writes the last report to
-//   StatsCapture-<id>.json in the output folder and answers with its id.
+// - Stats: a second while sharing, a local report (node "Local") and one remote report per
+//   connected receiver (node named after it), with the time and this process's CPU use; nothing
+//   is encoded or sent, so rates, latencies and frame timestamps are empty. A capture collects
+//   the reports from start to stop into StatsCapture-<id>.json in the output folder.
 // - The virtual audio device is present while the installer stand-in's record
 //   (LocalApplicationData/ZaltefenVAD/device.id) exists.
 using System;
@@ -442,8 +443,7 @@ internal static unsafe partial class Module1
     static TimeSpan lastCpu;
     static DateTime lastCpuTime = DateTime.UtcNow;
 
-    static string lastStatsReport;
-
+    /// <summary>A local report (the sender's stages) and one remote report per connected receiver.</summary>
     static void SendStatsReport(Engine engine)
     {
         DateTime now = DateTime.UtcNow;
@@ -451,40 +451,48 @@ internal static unsafe partial class Module1
         float usage = (float)(100.0 * (cpu - lastCpu).TotalSeconds / Math.Max(0.001, (now - lastCpuTime).TotalSeconds) / Environment.ProcessorCount);
         lastCpu = cpu;
         lastCpuTime = now;
-        var labels = new List<string> { "Local" };
-        labels.AddRange(engine.Receivers.Where(r => Info((__APDevice*)r).Connected == 1).Select(r => Info((__APDevice*)r).Name));
         long micros = (now - new DateTime(1970, 1, 1)).Ticks / 10;
-
-        _DTStatsReport report = new _DTStatsReport
+        var labels = new List<string> { LocalStatsLabel };
+        labels.AddRange(engine.Receivers.Where(r => Info((__APDevice*)r).Connected == 1).Select(r => Info((__APDevice*)r).Name));
+        foreach (string label in labels)
         {
-            localTimeSeconds = (ulong)(micros / 1000000),
-            localTimeMicroseconds = (ulong)(micros % 1000000),
-            localTimestamp = (ulong)micros,
-            cpuUsage = usage,
-            nodeCount = labels.Count,
-        };
-        var nodes = new _DTStatsReportNode[labels.Count];
-        fixed (_DTStatsReportNode* n = nodes)
-        {
-            for (int i = 0; i < labels.Count; i++) n[i].label = ToNativeString(labels[i]);
-            report.nodes = n;
+            _DTStatsReportNode node = new _DTStatsReportNode { label = ToNativeString(label) };
+            _DTStatsReport report = new _DTStatsReport
+            {
+                localTimeSeconds = (ulong)(micros / 1000000),
+                localTimeMicroseconds = (ulong)(micros % 1000000),
+                localTimestamp = (ulong)micros,
+                cpuUsage = usage,
+                nodeCount = 1,
+                nodes = &node,
+            };
             engine.Sender.statsReport?.Invoke(engine.Context, &report);
-            for (int i = 0; i < labels.Count; i++) SQObjectRelease(n[i].label);
+            SQObjectRelease(node.label);
+            engine.StatsCapture?.Add(JsonConvert.SerializeObject(new { time = micros, cpuUsage = usage, node = label }));
         }
-        lastStatsReport = JsonConvert.SerializeObject(new { time = micros, cpuUsage = usage, nodes = labels });
     }
 
-    /// <summary>Writes the latest report to the output folder; answers "" when there is none.</summary>
-    public static void DTSenderControllerCaptureStats(_DTSenderController* controller)
+    internal const string LocalStatsLabel = "Local";
+
+    /// <summary>Starts collecting the stats reports for a capture.</summary>
+    public static void DTSenderControllerStartStatsCapture(_DTSenderController* controller)
+    {
+        E(controller).StatsCapture = new List<string>();
+    }
+
+    /// <summary>Writes what was collected to the output folder and answers its id ("" when nothing was).</summary>
+    public static void DTSenderControllerStopStatsCapture(_DTSenderController* controller)
     {
         Engine engine = E(controller);
         engine.Post(() =>
         {
+            List<string> reports = engine.StatsCapture;
+            engine.StatsCapture = null;
             string uuid = "";
-            if (lastStatsReport != null)
+            if (reports != null && reports.Count > 0)
             {
                 uuid = Guid.NewGuid().ToString();
-                File.WriteAllText(Path.Combine(OutputFolder, "StatsCapture-" + uuid + ".json"), lastStatsReport);
+                File.WriteAllLines(Path.Combine(OutputFolder, "StatsCapture-" + uuid + ".json"), reports);
             }
             _SQString* str = ToNativeString(uuid);
             engine.Sender.statsCaptureUUID?.Invoke(engine.Context, str);

@@ -118,18 +118,22 @@ namespace Ditto.Tests
         public void StatsArriveWhileSharingAndACaptureAnswersWithItsId()
         {
             using var r = new Recorder();
-            r.Native.CaptureStatsReport();
+            r.Native.StartStatsCapture();
+            r.Native.StopStatsCapture();
             Assert.Equal("", r.WaitFor(nameof(r.DTNativeHasStatsCaptureUUID))[0]);
 
             r.JoinSampleRoom();
             r.Native.SetAllDevicesToSpecificConnect(false);
             r.Native.SetDeviceToSpecificConnect(r.Native.GetEndpointsList().Single(e => e.Name == "Demo TV"), true);
+            r.Native.StartStatsCapture();
             r.Native.ConnectToSpecificDevices();
-            var report = (StatsReport)r.WaitFor(nameof(r.DTNativeHasStatsCaptureReport))[0];
-            Assert.Equal(new[] { "Local", "Demo TV" }, report.Nodes.Select(n => n.Label));
-            Assert.True(report.LocalTimeSeconds > 0);
+            var local = (StatsReport)r.WaitFor(nameof(r.DTNativeHasStatsCaptureReport))[0];
+            var remote = (StatsReport)r.WaitFor(nameof(r.DTNativeHasStatsCaptureReport))[0];
+            Assert.Equal("Local", local.Nodes.Single().Label);
+            Assert.Equal("Demo TV", remote.Nodes.Single().Label);
+            Assert.True(local.LocalTimeSeconds > 0);
 
-            r.Native.CaptureStatsReport();
+            r.Native.StopStatsCapture();
             string uuid = (string)r.WaitFor(nameof(r.DTNativeHasStatsCaptureUUID))[0];
             Assert.True(File.Exists(Path.Combine(r.OutputFolder, "StatsCapture-" + uuid + ".json")));
         }

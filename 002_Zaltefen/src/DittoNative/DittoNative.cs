@@ -897,11 +897,19 @@ namespace DittoNative
         }
 
         /// <summary>
-        /// Captures the latest stats report; its id comes back through DTNativeHasStatsCaptureUUID.
+        /// Starts collecting stats reports for a capture.
         /// </summary>
-        unsafe public void CaptureStatsReport()
+        unsafe public void StartStatsCapture()
         {
-            Module1.DTSenderControllerCaptureStats(controller);
+            Module1.DTSenderControllerStartStatsCapture(controller);
+        }
+
+        /// <summary>
+        /// Ends the capture; its id comes back through DTNativeHasStatsCaptureUUID ("" when empty).
+        /// </summary>
+        unsafe public void StopStatsCapture()
+        {
+            Module1.DTSenderControllerStopStatsCapture(controller);
         }
 
         };

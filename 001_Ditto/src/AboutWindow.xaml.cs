@@ -116,6 +116,25 @@ namespace Ditto
             AcknowledgementsWebBrowser.NavigateToStream(sourceStream);
         }
 
+        /// <summary>
+        /// Once the acknowledgements are shown, a link clicked in them opens in the default
+        /// browser instead of inside the window.
+        /// </summary>
+        private void AcknowledgementsWebBrowser_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            AcknowledgementsWebBrowser.Navigating -= AcknowledgementsWebBrowser_Navigating;
+            AcknowledgementsWebBrowser.Navigating += AcknowledgementsWebBrowser_Navigating;
+        }
+
+        private void AcknowledgementsWebBrowser_Navigating(object sender, System.Windows.Navigation.NavigatingCancelEventArgs e)
+        {
+            if (e.Uri != null && (e.Uri.Scheme == Uri.UriSchemeHttp || e.Uri.Scheme == Uri.UriSchemeHttps || e.Uri.Scheme == Uri.UriSchemeMailto))
+            {
+                e.Cancel = true;
+                Process.Start(e.Uri.AbsoluteUri);
+            }
+        }
+
         private void OpenLogFileAndFolder()
         {
             // Any failure to open the folder or file is swallowed, so the button gives no feedback

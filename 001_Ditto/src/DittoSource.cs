@@ -85,7 +85,7 @@ namespace Ditto
         {
             get {
                 if (_APApplicationObject != null)
-                    return _APApplicationObject.HwndPointer;
+                    return (IntPtr)_APApplicationObject.HwndPointer;
                 else
                     return IntPtr.Zero;
             }
@@ -99,7 +99,7 @@ namespace Ditto
                     // A zero handle means the window has no icon; Icon.FromHandle is only called
                     // for a non-zero handle.
                     if (((IntPtr)APApplicationObject.IconPointer).ToInt64() != 0)
-                        return System.Drawing.Icon.FromHandle(APApplicationObject.IconPointer);
+                        return System.Drawing.Icon.FromHandle((IntPtr)APApplicationObject.IconPointer);
                 }
                 return null;
             }

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using ZaltefenWPFObjects;
 using ZaltefenWPFControls;
 using Ditto;
-using SenderManaged;
 using System;
 using System.Diagnostics;
 

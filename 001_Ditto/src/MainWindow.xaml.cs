@@ -2000,6 +2000,7 @@ namespace Ditto
             this.HelpDeskEmail = email;
             this.HelpDeskPhone = phone;
             this.HelpDeskURL = url;
+            this.ApplyCustomization();
         }
         
         /// <summary>
@@ -2061,7 +2062,7 @@ namespace Ditto
         {
             string backgroundColorBegin = DittoNativeInstance.GetCustomizationBrandingBackgroundColorBegin();
             string backgroundColorEnd = DittoNativeInstance.GetCustomizationBrandingBackgroundColorEnd();
-            string backgroundColorOffsetString = DittoNativeInstance.GetCustomizationBrandingBackgroundColorOffset();
+            string backgroundColorOffsetString = DittoNativeInstance.GetCustomizationBrandingBackgroundColorOffset().ToString();
             // This is a horizontal gradient, with the begin color at the left edge and the end
             // color at the right.
             LinearGradientBrush backgroundColor = new LinearGradientBrush((Color)ColorConverter.ConvertFromString(backgroundColorBegin),

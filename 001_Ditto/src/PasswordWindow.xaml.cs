@@ -38,6 +38,7 @@ namespace Ditto
             PasswordGrid.Visibility = Visibility.Collapsed;
             PINGrid.Visibility = Visibility.Collapsed;
             TextFieldGrid.Visibility = Visibility.Visible;
+            SavePasswordCheckBox.Visibility = Visibility.Collapsed;
 
             // Sizing only the height lets MinWidth give the link field a fixed minimum width,
             // overriding the XAML's WidthAndHeight.
@@ -301,6 +302,7 @@ namespace Ditto
 
             // Password is assigned only on accepted input, just before the window closes.
             Password = str;
+            SavePassword = SavePasswordCheckBox.IsChecked == true;
             Close();
         }
 

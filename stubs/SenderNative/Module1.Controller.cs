@@ -20,6 +20,7 @@ internal static unsafe partial class Module1
     internal const int QueryTypeRoomCode = 4;
     internal const int LogCollectionNotificationTag = 1;
     const string RecentRoomCodesKey = "RecentRoomCodes";
+    const string SavedPasswordKey = "SavedPassword.";
 
     /// <summary>What the engine keeps behind one _DTSenderController.</summary>
     internal sealed class Engine
@@ -244,6 +245,7 @@ internal static unsafe partial class Module1
             info.IsAudioEnabled = (bool?)entry["audio"] ?? true;
             info.AudioPort = (int?)entry["audioPort"] ?? 0;
             info.SSPQueryFailed = !((bool?)entry["online"] ?? true);
+            engine.Stores[1].TryGetValue(SavedPasswordKey + info.Identifier, out info.SavedPassword);
             engine.Receivers.Add((IntPtr)device);
         }
         Customization = DefaultCustomization();
@@ -550,7 +552,19 @@ internal static unsafe partial class Module1
         }
     }
 
-    public static void APDeviceSetSavedPassword(__APDevice* device, _SQString* password) { Info(device).SavedPassword = FromNativeString(password); }
+    /// <summary>Kept in the secure store of the room's engine, so a later join doesn't ask again.</summary>
+    public static void APDeviceSetSavedPassword(__APDevice* device, _SQString* password)
+    {
+        DeviceInfo info = Info(device);
+        info.SavedPassword = FromNativeString(password);
+        List<Engine> holders;
+        lock (nativeLock) holders = engines.Values.Where(e => e.Receivers.Contains((IntPtr)device)).ToList();
+        foreach (Engine engine in holders)
+        {
+            lock (engine.Stores) engine.Stores[1][SavedPasswordKey + info.Identifier] = info.SavedPassword ?? "";
+            SaveStore(engine, true);
+        }
+    }
 
     public static void DTSenderControllerDisconnectFromDevice(_DTSenderController* controller, __APDevice* device)
     {

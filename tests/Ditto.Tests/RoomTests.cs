@@ -111,6 +111,23 @@ namespace Ditto.Tests
         }
 
         [Fact]
+        public void ASavedPinIsUsedWithoutAskingAfterARestart()
+        {
+            var r = new Recorder();
+            var projector = r.JoinSampleRoom().Single(e => e.Name == "Demo Projector");
+            projector.SavedPassword = "4321";
+            r.Dispose();
+
+            r.Start();
+            projector = r.JoinSampleRoom().Single(e => e.Name == "Demo Projector");
+            r.Native.SetAllDevicesToSpecificConnect(false);
+            r.Native.SetDeviceToSpecificConnect(projector, true);
+            r.Native.ConnectToSpecificDevices();
+            Assert.Same(projector, r.WaitFor(nameof(r.DTNativeDidConnectCallback))[0]);
+            r.Dispose();
+        }
+
+        [Fact]
         public void RecentRoomCodesAreKeptNewestFirstAcrossARestartUntilCleared()
         {
             var r = new Recorder();

@@ -43,6 +43,7 @@ internal static unsafe partial class Module1
         public readonly Dictionary<string, string>[] Stores = { new Dictionary<string, string>(), new Dictionary<string, string>() };
         public readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
         public Thread Worker;
+        public volatile bool Released;
         public Timer Ticker;
         public MediaState Media = new MediaState();
         public List<string> StatsCapture;
@@ -78,7 +79,7 @@ internal static unsafe partial class Module1
         LoadStore(engine, false);
         LoadStore(engine, true);
         engine.VadPresent = ZaltefenVADDeviceId() != null;
-        engine.Worker = new Thread(() => { foreach (var action in engine.Queue.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "DTSenderController" };
+        engine.Worker = new Thread(() => { foreach (var action in engine.Queue.GetConsumingEnumerable()) if (!engine.Released) action(); }) { IsBackground = true, Name = "DTSenderController" };
         engine.Worker.Start();
         var controller = (_DTSenderController*)System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeof(_DTSenderController));
         lock (nativeLock)
@@ -109,14 +110,18 @@ internal static unsafe partial class Module1
         System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)controller);
     }
 
-    /// <summary>Stops the worker once what it holds has run, persists the stores and frees the controller.</summary>
+    /// <summary>
+    /// Lets the worker run what it holds (for at most 2 s, as a callback may wait on the caller's
+    /// thread), drops the rest, persists the stores and frees the controller.
+    /// </summary>
     public static void DTSenderControllerRelease(_DTSenderController* controller)
     {
         if (controller == null) return;
         Engine engine = E(controller);
         engine.Ticker.Dispose();
         engine.Queue.CompleteAdding();
-        if (Thread.CurrentThread != engine.Worker) engine.Worker.Join();
+        if (Thread.CurrentThread != engine.Worker) engine.Worker.Join(2000);
+        engine.Released = true;
         SaveStore(engine, false);
         SaveStore(engine, true);
         foreach (var receiver in engine.Receivers) APDeviceRelease((__APDevice*)receiver);
@@ -294,11 +299,14 @@ internal static unsafe partial class Module1
         SetStatus(engine, StatusReadyToMirror);
     }
 
-    /// <summary>The room's receivers, retained for the caller, who releases each.</summary>
+    /// <summary>
+    /// The room's receivers, those whose query failed included (flagged SSPQueryFailed), retained
+    /// for the caller, who releases each.
+    /// </summary>
     public static __APDevice** DTSenderControllerCopyEndpoints(_DTSenderController* controller, int* count)
     {
         Engine engine = E(controller);
-        var found = engine.Receivers.Where(r => !Info((__APDevice*)r).SSPQueryFailed).ToList();
+        var found = engine.Receivers.ToList();
         *count = found.Count;
         var list = (__APDevice**)System.Runtime.InteropServices.Marshal.AllocHGlobal(IntPtr.Size * Math.Max(1, found.Count));
         for (int i = 0; i < found.Count; i++) list[i] = APDeviceRetain((__APDevice*)found[i]);
@@ -486,19 +494,30 @@ internal static unsafe partial class Module1
         Engine engine = E(controller);
         foreach (var receiver in engine.Receivers.Where(r => Info((__APDevice*)r).SpecificConnect).ToList())
         {
-            ConnectDevice(engine, (__APDevice*)receiver);
+            ConnectAvailableDevice(engine, (__APDevice*)receiver);
         }
     }
 
     public static void DTSenderControllerConnectToAllDevices(_DTSenderController* controller)
     {
         Engine engine = E(controller);
-        foreach (var receiver in engine.Receivers.ToList()) ConnectDevice(engine, (__APDevice*)receiver);
+        foreach (var receiver in engine.Receivers.ToList()) ConnectAvailableDevice(engine, (__APDevice*)receiver);
     }
 
     public static void DTSenderControllerConnectToDevice(_DTSenderController* controller, __APDevice* device)
     {
         ConnectDevice(E(controller), device);
+    }
+
+    /// <summary>Connecting several skips the receivers whose query failed.</summary>
+    static void ConnectAvailableDevice(Engine engine, __APDevice* device)
+    {
+        if (Info(device).SSPQueryFailed)
+        {
+            Log(_SQLogLevel.SQLOG_LEVEL_WARNING, "DTSender", "Skipping unavailable receiver " + Info(device).Name);
+            return;
+        }
+        ConnectDevice(engine, device);
     }
 
     /// <summary>A receiver that isn't reachable fails; one with a PIN or password asks for it first.</summary>
@@ -509,6 +528,16 @@ internal static unsafe partial class Module1
         if (info.SSPQueryFailed)
         {
             engine.Post(() => engine.Sender.displayError?.Invoke(engine.Context, ErrorFailedToConnect, device));
+            return;
+        }
+        if (engine.Capture.Type == CaptureNone && !engine.Media.IsMediaOnly)
+        {
+            engine.Post(() =>
+            {
+                _SQString* message = ToNativeString("Nothing to share: choose a display, an application window or a YouTube link.");
+                engine.Sender.negotiationsError?.Invoke(engine.Context, message);
+                SQObjectRelease(message);
+            });
             return;
         }
         info.Connecting = 1;

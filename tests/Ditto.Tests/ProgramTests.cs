@@ -17,8 +17,7 @@ namespace Ditto.Tests
     {
         static string NewDataFolder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "ditto-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            string folder = Recorder.NewDataFolder();
             ZaltefenWindowsEnvironment.AppName = "Ditto";
             ZaltefenSettings.SettingsLoaded = false;
             return Path.Combine(folder, "Ditto");

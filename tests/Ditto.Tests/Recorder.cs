@@ -23,10 +23,24 @@ namespace Ditto.Tests
         public DittoNative.DittoNative Native { get; private set; }
         public string DataFolder { get; }
 
-        public Recorder(string dataFolder = null)
+        static readonly string TestsRoot = Path.Combine(Path.GetTempPath(), "ditto-tests-" + Environment.ProcessId);
+
+        static Recorder()
         {
-            DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "ditto-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(TestsRoot, true);
+        }
+
+        /// <summary>A new, empty application data folder for the code under test.</summary>
+        public static string NewDataFolder()
+        {
+            string folder = Path.Combine(TestsRoot, Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            return folder;
+        }
+
+        public Recorder()
+        {
+            DataFolder = NewDataFolder();
             Start();
         }
 
@@ -40,11 +54,12 @@ namespace Ditto.Tests
 
         public string OutputFolder => Path.Combine(DataFolder, "Ditto");
 
-        /// <summary>Joins the sample room and waits until its queries have finished.</summary>
+        /// <summary>Joins the sample room, waits until its queries have finished and picks the first display.</summary>
         public List<SQMDNSService> JoinSampleRoom()
         {
             Native.GetConfigWithRoomCode("demo42");
             WaitFor(nameof(DTNativeFinishedQueriesCallback));
+            Native.SetSelectedDisplay(0, true);
             return Native.GetEndpointsList();
         }
 

@@ -25,9 +25,10 @@ namespace Ditto.Tests
             Assert.False((bool)r.WaitFor(nameof(r.DTNativeFinishedQueriesCallback))[0]);
 
             var endpoints = r.Native.GetEndpointsList();
-            Assert.Equal(new[] { "Demo Projector", "Demo TV" }, endpoints.Select(e => e.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Demo Projector", "Demo TV", "Lobby Display" }, endpoints.Select(e => e.Name).OrderBy(n => n));
             Assert.Contains(endpoints, e => ReferenceEquals(e, first));
             Assert.Contains(endpoints, e => ReferenceEquals(e, second));
+            Assert.True(endpoints.Single(e => e.Name == "Lobby Display").SSPQueryFailed);
             Assert.True(r.Native.IsOneOrMoreReceiversNotFound());
             Assert.Equal("Demo Room", r.Native.GetRoomName());
             Assert.Equal("help@example.com", r.Native.GetHelpDeskEmail());
@@ -75,12 +76,14 @@ namespace Ditto.Tests
             var tv = endpoints.Single(e => e.Name == "Demo TV");
             var projector = endpoints.Single(e => e.Name == "Demo Projector");
 
+            var lobby = endpoints.Single(e => e.Name == "Lobby Display");
             r.Native.SetAllDevicesToSpecificConnect(true);
             r.Native.SetDeviceToSpecificConnect(projector, false);
             Assert.False(projector.specificConnect);
             r.Native.ConnectToSpecificDevices();
 
             Assert.Same(tv, r.WaitFor(nameof(r.DTNativeDidConnectCallback))[0]);
+            Assert.False(lobby.isConnected || lobby.isConnecting);
             Assert.True(tv.isConnected);
             Assert.False(projector.isConnected || projector.isConnecting);
             Assert.Equal(1, r.Native.GetConnectedDeviceCount());
@@ -88,6 +91,18 @@ namespace Ditto.Tests
 
             r.Native.DisconnectFromAllDevices();
             Assert.Same(tv, r.WaitFor(nameof(r.DTNativeDidDisconnectCallback))[0]);
+            Assert.False(r.Native.IsAnyDeviceConnected());
+        }
+
+        [Fact]
+        public void SharingWithNothingChosenToShareIsANegotiationsError()
+        {
+            using var r = new Recorder();
+            r.Native.GetConfigWithRoomCode("demo42");
+            r.WaitFor(nameof(r.DTNativeFinishedQueriesCallback));
+            r.Native.ConnectToSpecificDevices();
+
+            Assert.NotEmpty((string)r.WaitFor(nameof(r.DTNativeHasNegotiationsError))[0]);
             Assert.False(r.Native.IsAnyDeviceConnected());
         }
 

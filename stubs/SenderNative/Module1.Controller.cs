@@ -57,6 +57,17 @@ internal static unsafe partial class Module1
         }
     }
 
+    /// <summary>Keeps the device alive until the posted callback has run.</summary>
+    static void PostForDevice(Engine engine, __APDevice* device, Action action)
+    {
+        APDeviceRetain(device);
+        engine.Post(() =>
+        {
+            action();
+            APDeviceRelease(device);
+        });
+    }
+
     static readonly Dictionary<int, Engine> engines = new Dictionary<int, Engine>();
     static int nextEngineId;
 
@@ -230,7 +241,13 @@ internal static unsafe partial class Module1
         }
     }
 
+    /// <summary>Replaces the receivers; the worker reads them under the engine's lock.</summary>
     static void ApplyRoom(Engine engine, JObject room)
+    {
+        lock (engine) ApplyRoomLocked(engine, room);
+    }
+
+    static void ApplyRoomLocked(Engine engine, JObject room)
     {
         foreach (var receiver in engine.Receivers) APDeviceRelease((__APDevice*)receiver);
         engine.Receivers.Clear();
@@ -269,6 +286,7 @@ internal static unsafe partial class Module1
     static void QueryReceivers(Engine engine)
     {
         var receivers = engine.Receivers.ToList();
+        foreach (IntPtr receiver in receivers) APDeviceRetain((__APDevice*)receiver);
         engine.Post(() =>
         {
             bool allFailed = true;
@@ -293,6 +311,7 @@ internal static unsafe partial class Module1
                 }
                 SQObjectRelease(address);
                 SQObjectRelease(name);
+                APDeviceRelease(device);
             }
             if (engine.HasConfig) engine.Config.finishedQueries?.Invoke(engine.Context, allFailed);
         });
@@ -527,7 +546,7 @@ internal static unsafe partial class Module1
         if (info.Connected == 1 || info.Connecting == 1) return;
         if (info.SSPQueryFailed)
         {
-            engine.Post(() => engine.Sender.displayError?.Invoke(engine.Context, ErrorFailedToConnect, device));
+            PostForDevice(engine, device, () => engine.Sender.displayError?.Invoke(engine.Context, ErrorFailedToConnect, device));
             return;
         }
         if (engine.Capture.Type == CaptureNone && !engine.Media.IsMediaOnly)
@@ -545,7 +564,7 @@ internal static unsafe partial class Module1
         if (info.Password != null && info.SavedPassword != info.Password)
         {
             engine.PasswordDevice = device;
-            engine.Post(() => engine.Sender.wantsPassword?.Invoke(engine.Context, device));
+            PostForDevice(engine, device, () => engine.Sender.wantsPassword?.Invoke(engine.Context, device));
             return;
         }
         FinishConnect(engine, device);
@@ -558,7 +577,7 @@ internal static unsafe partial class Module1
         info.Connected = 1;
         info.IsRecent = true;
         Log(_SQLogLevel.SQLOG_LEVEL_INFO, "DTSender", "Connected to " + info.Name);
-        engine.Post(() => engine.Sender.didConnect?.Invoke(engine.Context, device));
+        PostForDevice(engine, device, () => engine.Sender.didConnect?.Invoke(engine.Context, device));
         SetStatus(engine, StatusMirroring);
         StartMediaIfNeeded(engine);
     }
@@ -577,7 +596,7 @@ internal static unsafe partial class Module1
         else
         {
             Log(_SQLogLevel.SQLOG_LEVEL_WARNING, "DTSender", "Wrong password for " + Info(device).Name);
-            engine.Post(() => engine.Sender.wantsPassword?.Invoke(engine.Context, device));
+            PostForDevice(engine, device, () => engine.Sender.wantsPassword?.Invoke(engine.Context, device));
         }
     }
 
@@ -603,7 +622,7 @@ internal static unsafe partial class Module1
         info.Connected = 0;
         info.Connecting = 0;
         if (engine.PasswordDevice == device) engine.PasswordDevice = null;
-        engine.Post(() => engine.Sender.didDisconnect?.Invoke(engine.Context, device));
+        PostForDevice(engine, device, () => engine.Sender.didDisconnect?.Invoke(engine.Context, device));
         if (!DTSenderControllerIsAnyDeviceConnected(controller))
         {
             engine.Media.Playing = false;
@@ -678,6 +697,11 @@ internal static unsafe partial class Module1
 
     /// <summary>Once a second: stats while sharing, media position, and the audio device's presence.</summary>
     static void Tick(Engine engine)
+    {
+        lock (engine) TickLocked(engine);
+    }
+
+    static void TickLocked(Engine engine)
     {
         if (engine.Receivers.Any(r => Info((__APDevice*)r).Connected == 1))
         {

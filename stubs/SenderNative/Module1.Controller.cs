@@ -415,29 +415,40 @@ internal static unsafe partial class Module1
 
     static void RememberRoomCode(Engine engine, string code, string name)
     {
-        var recents = RecentRoomCodes(engine).Where(r => r["rc"] != code).ToList();
-        recents.Insert(0, new Dictionary<string, string> { { "rc", code }, { "rn", name } });
-        engine.Stores[0][RecentRoomCodesKey] = JsonConvert.SerializeObject(recents.Take(10));
+        Remember(engine, RecentRoomCodesKey, "rc", new Dictionary<string, string> { { "rc", code }, { "rn", name } });
+    }
+
+    /// <summary>Puts the entry first in a recent list kept in the store, dropping an older one with the same id and keeping 10.</summary>
+    internal static void Remember(Engine engine, string listKey, string idKey, Dictionary<string, string> entry)
+    {
+        var recents = RecentList(engine, listKey).Where(r => !r.ContainsKey(idKey) || r[idKey] != entry[idKey]).ToList();
+        recents.Insert(0, entry);
+        lock (engine.Stores) engine.Stores[0][listKey] = JsonConvert.SerializeObject(recents.Take(10));
         SaveStore(engine, false);
     }
 
-    internal static List<Dictionary<string, string>> RecentRoomCodes(Engine engine)
+    internal static List<Dictionary<string, string>> RecentList(Engine engine, string listKey)
     {
         string json;
-        return engine.Stores[0].TryGetValue(RecentRoomCodesKey, out json) ? JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json) : new List<Dictionary<string, string>>();
+        lock (engine.Stores) engine.Stores[0].TryGetValue(listKey, out json);
+        return json == null ? new List<Dictionary<string, string>>() : JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json);
+    }
+
+    internal static void ClearRecentList(Engine engine, string listKey)
+    {
+        lock (engine.Stores) engine.Stores[0].Remove(listKey);
+        SaveStore(engine, false);
     }
 
     /// <summary>JSON array of {"rc","rn"} objects, newest first.</summary>
     public static _SQString* DTSenderControllerGetRecentRoomCodes(_DTSenderController* controller)
     {
-        return Borrow("recentRoomCodes", JsonConvert.SerializeObject(RecentRoomCodes(E(controller))));
+        return Borrow("recentRoomCodes", JsonConvert.SerializeObject(RecentList(E(controller), RecentRoomCodesKey)));
     }
 
     public static void DTSenderControllerClearRecentRoomCodes(_DTSenderController* controller)
     {
-        Engine engine = E(controller);
-        engine.Stores[0].Remove(RecentRoomCodesKey);
-        SaveStore(engine, false);
+        ClearRecentList(E(controller), RecentRoomCodesKey);
     }
 
     // ---- key-value store ----
@@ -640,7 +651,6 @@ internal static unsafe partial class Module1
         E(controller).Volume = Math.Max(0f, Math.Min(1f, volumeLevel));
     }
 
-    public static float DTSenderControllerGetVolumeLevel(_DTSenderController* controller) { return E(controller).Volume; }
 
     // ---- notifications and usage data ----
 

@@ -71,11 +71,6 @@ internal static unsafe partial class Module1
         return Encoding.UTF8.GetString((byte*)cString, length);
     }
 
-    public static void SQObjectRetain(void* obj)
-    {
-        if (obj != null) ((_SQString*)obj)->refCount++;
-    }
-
     public static void SQObjectRelease(void* obj)
     {
         var str = (_SQString*)obj;

@@ -32,7 +32,7 @@ internal static unsafe partial class Module1
     const string RecentYouTubeLinksKey = "RecentYouTubeLinks";
 
     internal sealed class CaptureState { public int Type; public int DisplayIndex; public long Hwnd; public bool RenderCursor; public bool LostReported; }
-    internal sealed class AnnotationState { public int Tool; public string StrokeColor = "#FF0000"; public string FillColor = "#00000000"; public int Strokes; }
+    internal sealed class AnnotationState { public int Tool; public string StrokeColor = "#FF0000"; public string FillColor = "#00000000"; }
     internal sealed class MediaState
     {
         public bool IsMediaOnly, Playing;
@@ -301,31 +301,20 @@ internal static unsafe partial class Module1
         media.Position = 0;
         media.Rate = 0;
         DismissAnnotationOverlay(engine);
-        var recents = RecentYouTubeLinks(engine).Where(r => r["url"] != url).ToList();
-        recents.Insert(0, new Dictionary<string, string> { { "title", media.VideoId }, { "url", url } });
-        engine.Stores[0][RecentYouTubeLinksKey] = JsonConvert.SerializeObject(recents.Take(10));
-        SaveStore(engine, false);
+        Remember(engine, RecentYouTubeLinksKey, "url", new Dictionary<string, string> { { "title", media.VideoId }, { "url", url } });
         engine.Post(() => engine.Sender.finishedResolvingYouTubeLink?.Invoke(engine.Context, MediaErrorNone));
         return true;
-    }
-
-    static List<Dictionary<string, string>> RecentYouTubeLinks(Engine engine)
-    {
-        string json;
-        return engine.Stores[0].TryGetValue(RecentYouTubeLinksKey, out json) ? JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json) : new List<Dictionary<string, string>>();
     }
 
     /// <summary>JSON array of {"title","url"} objects, newest first.</summary>
     public static _SQString* DTSenderControllerGetRecentYouTubeLinks(_DTSenderController* controller)
     {
-        return Borrow("recentYouTubeLinks", JsonConvert.SerializeObject(RecentYouTubeLinks(E(controller))));
+        return Borrow("recentYouTubeLinks", JsonConvert.SerializeObject(RecentList(E(controller), RecentYouTubeLinksKey)));
     }
 
     public static void DTSenderControllerClearRecentYouTubeLinks(_DTSenderController* controller)
     {
-        Engine engine = E(controller);
-        engine.Stores[0].Remove(RecentYouTubeLinksKey);
-        SaveStore(engine, false);
+        ClearRecentList(E(controller), RecentYouTubeLinksKey);
     }
 
     public static int DTSenderControllerGetYouTubeLinkHandlerStatus(_DTSenderController* controller) { return E(controller).Media.Status; }
@@ -428,8 +417,7 @@ internal static unsafe partial class Module1
     public static void DTSenderControllerSetAnnotationTool(_DTSenderController* controller, int tool) { E(controller).Annotation.Tool = tool; }
     public static void DTSenderControllerSetAnnotationStrokeColor(_DTSenderController* controller, _SQString* color) { E(controller).Annotation.StrokeColor = FromNativeString(color); }
     public static void DTSenderControllerSetAnnotationFillColor(_DTSenderController* controller, _SQString* color) { E(controller).Annotation.FillColor = FromNativeString(color); }
-    public static void DTSenderControllerClearAnnotations(_DTSenderController* controller) { E(controller).Annotation.Strokes = 0; }
-    public static int DTSenderControllerGetAnnotationTool(_DTSenderController* controller) { return E(controller).Annotation.Tool; }
+    public static void DTSenderControllerClearAnnotations(_DTSenderController* controller) { Log(_SQLogLevel.SQLOG_LEVEL_INFO, "DTAnnotation", "Annotations cleared"); }
 
     static void DismissAnnotationOverlay(Engine engine)
     {

@@ -47,6 +47,7 @@ internal static unsafe partial class Module1
         public Timer Ticker;
         public MediaState Media = new MediaState();
         public List<string> StatsCapture;
+        public ulong FramesReported;
         public CaptureState Capture = new CaptureState();
         public AnnotationState Annotation = new AnnotationState();
         public bool VadPresent;

@@ -9,8 +9,9 @@
 //   link holds is used: the video id is the title, the author is "YouTube", the thumbnail is the
 //   id's image address; with no duration to be had every video plays as 10 minutes.
 // - Stats: a second while sharing, a local report (node "Local") and one remote report per
-//   connected receiver (node named after it), with the time and this process's CPU use; nothing
-//   is encoded or sent, so rates, latencies and frame timestamps are empty. A capture collects
+//   connected receiver (node named after it), with the time and this process's CPU use. Nothing
+//   is encoded or sent, so rates and latencies are 0; the local frame snapshot holds the start
+//   and end of the stand-in's own report step, one frame a report. A capture collects
 //   the reports from start to stop into StatsCapture-<id>.json in the output folder.
 // - The virtual audio device is present while the installer stand-in's record
 //   (LocalApplicationData/ZaltefenVAD/device.id) exists.
@@ -435,6 +436,7 @@ internal static unsafe partial class Module1
     static void SendStatsReport(Engine engine)
     {
         DateTime now = DateTime.UtcNow;
+        ulong tickStart = (ulong)((now - new DateTime(1970, 1, 1)).Ticks / 10);
         TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime;
         float usage = (float)(100.0 * (cpu - lastCpu).TotalSeconds / Math.Max(0.001, (now - lastCpuTime).TotalSeconds) / Environment.ProcessorCount);
         lastCpu = cpu;
@@ -442,9 +444,19 @@ internal static unsafe partial class Module1
         long micros = (now - new DateTime(1970, 1, 1)).Ticks / 10;
         var labels = new List<string> { LocalStatsLabel };
         labels.AddRange(engine.Receivers.Where(r => Info((__APDevice*)r).Connected == 1).Select(r => Info((__APDevice*)r).Name));
+        ulong* stamps = stackalloc ulong[2];
+        stamps[0] = tickStart;
+        stamps[1] = (ulong)((DateTime.UtcNow - new DateTime(1970, 1, 1)).Ticks / 10);
+        engine.FramesReported++;
         foreach (string label in labels)
         {
             _DTStatsReportNode node = new _DTStatsReportNode { label = ToNativeString(label) };
+            if (label == LocalStatsLabel)
+            {
+                node.frameLifetimeSnapshotCount = 2;
+                node.frameLifetimeSnapshot = stamps;
+                node.frameLifetimeSnapshotIndex = engine.FramesReported;
+            }
             _DTStatsReport report = new _DTStatsReport
             {
                 localTimeSeconds = (ulong)(micros / 1000000),

@@ -132,6 +132,8 @@ namespace Ditto.Tests
             Assert.Equal("Local", local.Nodes.Single().Label);
             Assert.Equal("Demo TV", remote.Nodes.Single().Label);
             Assert.True(local.LocalTimeSeconds > 0);
+            Assert.Equal(2, local.Nodes[0].FrameLifetimeSnapshot.Length);
+            Assert.True(local.Nodes[0].FrameLifetimeSnapshotIndex > 0);
 
             r.Native.StopStatsCapture();
             string uuid = (string)r.WaitFor(nameof(r.DTNativeHasStatsCaptureUUID))[0];

@@ -37,7 +37,7 @@ internal static unsafe partial class Module1
     internal sealed class MediaState
     {
         public bool IsMediaOnly, Playing;
-        public string Url, VideoId;
+        public string VideoId;
         public int Status;
         public double Rate, Position;
     }
@@ -296,7 +296,6 @@ internal static unsafe partial class Module1
             return false;
         }
         media.Status = MediaErrorNone;
-        media.Url = url;
         media.VideoId = match.Groups["id"].Value;
         media.IsMediaOnly = true;
         media.Position = 0;

@@ -86,20 +86,6 @@ namespace Zaltefen.Native
         public int childCount;
         public APApplication* children;
     }
-
-    /// <summary>One monitor record of the native display list.</summary>
-    [StructLayout(LayoutKind.Sequential)]
-    public unsafe struct APDisplay
-    {
-        public int displayIndex;
-        public _SQString* name;
-        public HMONITOR__* monitor;
-        public HDC__* hdc;
-        public int resolutionWidth;
-        public int resolutionHeight;
-        public int isExtendedDisplay;
-        public tagRECT rect;
-    }
 }
 
 /// <summary>One pipeline stage of a native stats report.</summary>

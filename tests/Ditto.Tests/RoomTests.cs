@@ -48,9 +48,7 @@ namespace Ditto.Tests
             r.Native.GetConfigWithRoomCode("nosuch");
 
             Assert.Equal(404, r.WaitFor(nameof(r.DTNativeConfigRetrievalFailed))[0]);
-            var failed = r.WaitFor(nameof(r.DTNativeQueryDidFail));
-            Assert.Equal("NOSUCH", failed[0]);
-            Assert.Equal(WinDTSenderQueryConnectionType.WinDTSenderQueryConnectionTypeRoomCode, failed[1]);
+            Assert.False(r.Saw(nameof(r.DTNativeQueryDidFail)));
             Assert.Empty(r.Native.GetEndpointsList());
         }
 
@@ -92,6 +90,21 @@ namespace Ditto.Tests
             r.Native.DisconnectFromAllDevices();
             Assert.Same(tv, r.WaitFor(nameof(r.DTNativeDidDisconnectCallback))[0]);
             Assert.False(r.Native.IsAnyDeviceConnected());
+        }
+
+        [Fact]
+        public void RejoiningARoomSharesToTheChosenReceiverAlone()
+        {
+            using var r = new Recorder();
+            r.JoinSampleRoom();
+            var endpoints = r.JoinSampleRoom();
+            var tv = endpoints.Single(e => e.Name == "Demo TV");
+            foreach (var endpoint in endpoints) r.Native.SetDeviceToSpecificConnect(endpoint, endpoint == tv);
+            r.Native.ConnectToSpecificDevices();
+
+            Assert.Same(tv, r.WaitFor(nameof(r.DTNativeDidConnectCallback))[0]);
+            Assert.True(tv.isConnected);
+            Assert.False(r.Saw(nameof(r.DTNativeWantsPasswordCallback)));
         }
 
         [Fact]

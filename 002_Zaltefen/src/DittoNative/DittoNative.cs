@@ -339,6 +339,7 @@ namespace DittoNative
         unsafe public void GetConfigWithRoomCode(string roomCode)
         {
             var roomCodeStr = Module1.ToNativeString(roomCode);
+            ForgetListedDevices();
             Module1.DTSenderControllerGetConfigWithRoomCode(controller, roomCodeStr);
             // The room code string is released only after the controller call has returned.
             Module1.SQObjectRelease(roomCodeStr);
@@ -520,6 +521,15 @@ namespace DittoNative
         }
 
         /// <summary>
+        /// A new room load brings new native devices, so the wrappers of the last one are dropped.
+        /// </summary>
+        private void ForgetListedDevices()
+        {
+            currentDevices = new List<SQMDNSService>();
+            configDevices = new List<SQMDNSService>();
+        }
+
+        /// <summary>
         /// The listed wrapper of a native device: the endpoint list first, then the config list.
         /// </summary>
         unsafe private SQMDNSService ListedDevice(__APDevice* device)
@@ -666,6 +676,7 @@ namespace DittoNative
 
         unsafe public bool ParseConfigInfo(byte[] configInfo)
         {
+            ForgetListedDevices();
             fixed (byte* bytes = configInfo)
             {
                 return Module1.DTSenderControllerParseConfigInfo(controller, bytes, configInfo.Length);

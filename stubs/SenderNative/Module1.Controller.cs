@@ -17,7 +17,6 @@ internal static unsafe partial class Module1
 {
     internal const int StatusNone = 0, StatusReadyToConnect = 1, StatusVerifyingConnectionInfo = 2, StatusConnecting = 3, StatusReadyToMirror = 4, StatusMirroring = 5;
     internal const int ErrorFailedToConnect = 1;
-    internal const int QueryTypeRoomCode = 4;
     internal const int LogCollectionNotificationTag = 1;
     const string RecentRoomCodesKey = "RecentRoomCodes";
     const string SavedPasswordKey = "SavedPassword.";
@@ -191,16 +190,7 @@ internal static unsafe partial class Module1
         if (room == null)
         {
             Log(_SQLogLevel.SQLOG_LEVEL_WARNING, "DTConfig", "Room code not found: " + code);
-            engine.Post(() =>
-            {
-                if (engine.HasConfig)
-                {
-                    engine.Config.configFailed?.Invoke(engine.Context, 404);
-                    _SQString* address = ToNativeString(code);
-                    engine.Config.queryFailed?.Invoke(engine.Context, address, QueryTypeRoomCode, null);
-                    SQObjectRelease(address);
-                }
-            });
+            engine.Post(() => { if (engine.HasConfig) engine.Config.configFailed?.Invoke(engine.Context, 404); });
             SetStatus(engine, StatusReadyToConnect);
             return;
         }
@@ -211,7 +201,7 @@ internal static unsafe partial class Module1
         QueryReceivers(engine);
     }
 
-    /// <summary>Takes a room in the Rooms/ format from Config.json bytes; false when they don't parse.</summary>
+    /// <summary>Takes a room in the Rooms/ format from Config.json bytes; false when they can't be read.</summary>
     public static bool DTSenderControllerParseConfigInfo(_DTSenderController* controller, byte* bytes, int length)
     {
         Engine engine = E(controller);
@@ -229,15 +219,30 @@ internal static unsafe partial class Module1
         return true;
     }
 
+    /// <summary>
+    /// Null for content that can't be read: not JSON (a UTF-8 byte-order mark is allowed), no
+    /// receivers, or a value of another type than the engine reads it as.
+    /// </summary>
     static JObject ParseRoom(byte[] data)
     {
         try
         {
-            var room = JObject.Parse(System.Text.Encoding.UTF8.GetString(data));
-            return room["receivers"] is JArray ? room : null;
+            var room = JObject.Parse(System.Text.Encoding.UTF8.GetString(data).TrimStart('\uFEFF'));
+            if (!(room["receivers"] is JArray)) return null;
+            // What the engine reads later is read here once, so a value of another type refuses the room.
+            foreach (JObject entry in room["receivers"].OfType<JObject>()) ReadReceiver(entry, new DeviceInfo());
+            _ = (string)room["roomCode"];
+            _ = (string)room["roomName"];
+            _ = (bool?)room["overrideUsageData"];
+            _ = (double?)room.SelectToken("customization.backgroundColorOffset");
+            _ = (bool?)room.SelectToken("customization.infoButtonOpensHelpURL");
+            _ = (bool?)room.SelectToken("customization.extendedDesktopAllowed");
+            bool plainTexts = new[] { "helpDesk", "branding", "customization" }.All(key => !(room[key] is JObject section) || section.Values().All(value => value is JValue));
+            return plainTexts ? room : null;
         }
-        catch (JsonException)
+        catch (Exception e)
         {
+            Log(_SQLogLevel.SQLOG_LEVEL_ERROR, "DTConfig", "Room can't be read: " + e.Message);
             return null;
         }
     }
@@ -257,22 +262,27 @@ internal static unsafe partial class Module1
         {
             __APDevice* device = APDeviceCreate();
             DeviceInfo info = Info(device);
-            info.Identifier = (string)entry["id"] ?? info.Identifier;
-            info.Name = (string)entry["name"] ?? "";
-            info.DisplayName = (string)entry["displayName"] ?? info.Name;
-            info.IPAddress = (string)entry["address"] ?? "";
-            info.DeviceType = DeviceTypeNumber((string)entry["type"]);
-            info.Password = (string)entry["pin"] ?? (string)entry["password"];
-            info.HasPin = entry["pin"] != null;
-            info.SupportsYouTube = (bool?)entry["youTube"] ?? false;
-            info.IsAudioEnabled = (bool?)entry["audio"] ?? true;
-            info.AudioPort = (int?)entry["audioPort"] ?? 0;
-            info.SSPQueryFailed = !((bool?)entry["online"] ?? true);
+            ReadReceiver(entry, info);
             engine.Stores[1].TryGetValue(SavedPasswordKey + info.Identifier, out info.SavedPassword);
             engine.Receivers.Add((IntPtr)device);
         }
         Customization = DefaultCustomization();
         Customization.Merge(room["customization"] as JObject ?? new JObject());
+    }
+
+    static void ReadReceiver(JObject entry, DeviceInfo info)
+    {
+        info.Identifier = (string)entry["id"] ?? info.Identifier;
+        info.Name = (string)entry["name"] ?? "";
+        info.DisplayName = (string)entry["displayName"] ?? info.Name;
+        info.IPAddress = (string)entry["address"] ?? "";
+        info.DeviceType = DeviceTypeNumber((string)entry["type"]);
+        info.Password = (string)entry["pin"] ?? (string)entry["password"];
+        info.HasPin = entry["pin"] != null;
+        info.SupportsYouTube = (bool?)entry["youTube"] ?? false;
+        info.IsAudioEnabled = (bool?)entry["audio"] ?? true;
+        info.AudioPort = (int?)entry["audioPort"] ?? 0;
+        info.SSPQueryFailed = !((bool?)entry["online"] ?? true);
     }
 
     static readonly string[] deviceTypeNames = { "Unknown", "AppleTV", "Chromecast", "IMac", "Android", "Macbook", "MacMini", "MacPro", "PC", "QuickConnect" };
@@ -520,10 +530,17 @@ internal static unsafe partial class Module1
         return DTSenderControllerGetConnectedDeviceCount(controller) > 0;
     }
 
+    /// <summary>When none of the chosen receivers can be reached, connecting fails.</summary>
     public static void DTSenderControllerConnectToSpecificDevices(_DTSenderController* controller)
     {
         Engine engine = E(controller);
-        foreach (var receiver in engine.Receivers.Where(r => Info((__APDevice*)r).SpecificConnect).ToList())
+        var chosen = engine.Receivers.Where(r => Info((__APDevice*)r).SpecificConnect).ToList();
+        if (chosen.Count > 0 && chosen.All(r => Info((__APDevice*)r).SSPQueryFailed))
+        {
+            ConnectDevice(engine, (__APDevice*)chosen[0]);
+            return;
+        }
+        foreach (var receiver in chosen)
         {
             ConnectAvailableDevice(engine, (__APDevice*)receiver);
         }
@@ -572,7 +589,7 @@ internal static unsafe partial class Module1
             return;
         }
         info.Connecting = 1;
-        SetStatus(engine, StatusConnecting);
+        if (!engine.Media.IsMediaOnly) SetStatus(engine, StatusConnecting);
         if (info.Password != null && info.SavedPassword != info.Password)
         {
             engine.PasswordDevice = device;
@@ -590,7 +607,7 @@ internal static unsafe partial class Module1
         info.IsRecent = true;
         Log(_SQLogLevel.SQLOG_LEVEL_INFO, "DTSender", "Connected to " + info.Name);
         PostForDevice(engine, device, () => engine.Sender.didConnect?.Invoke(engine.Context, device));
-        SetStatus(engine, StatusMirroring);
+        if (!engine.Media.IsMediaOnly) SetStatus(engine, StatusMirroring);
         StartMediaIfNeeded(engine);
     }
 
@@ -628,23 +645,29 @@ internal static unsafe partial class Module1
 
     public static void DTSenderControllerDisconnectFromDevice(_DTSenderController* controller, __APDevice* device)
     {
-        Engine engine = E(controller);
+        DisconnectDevice(E(controller), device);
+    }
+
+    /// <summary>didDisconnect takes the program out of sharing; no status is posted.</summary>
+    static void DisconnectDevice(Engine engine, __APDevice* device)
+    {
         DeviceInfo info = Info(device);
         if (info.Connected == 0 && info.Connecting == 0) return;
         info.Connected = 0;
         info.Connecting = 0;
         if (engine.PasswordDevice == device) engine.PasswordDevice = null;
         PostForDevice(engine, device, () => engine.Sender.didDisconnect?.Invoke(engine.Context, device));
-        if (!DTSenderControllerIsAnyDeviceConnected(controller))
-        {
-            engine.Media.Playing = false;
-            SetStatus(engine, StatusReadyToMirror);
-        }
+        if (!engine.Receivers.Any(r => Info((__APDevice*)r).Connected == 1)) engine.Media.Playing = false;
     }
 
     public static void DTSenderControllerDisconnectFromAllDevices(_DTSenderController* controller)
     {
-        foreach (var receiver in E(controller).Receivers.ToList()) DTSenderControllerDisconnectFromDevice(controller, (__APDevice*)receiver);
+        DisconnectAll(E(controller));
+    }
+
+    static void DisconnectAll(Engine engine)
+    {
+        foreach (var receiver in engine.Receivers.ToList()) DisconnectDevice(engine, (__APDevice*)receiver);
     }
 
     public static void DTSenderControllerSetVolumeLevel(_DTSenderController* controller, float volumeLevel)

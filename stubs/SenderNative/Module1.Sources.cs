@@ -10,9 +10,10 @@
 //   id's image address; with no duration to be had every video plays as 10 minutes.
 // - Stats: a second while sharing, a local report (node "Local") and one remote report per
 //   connected receiver (node named after it), with the time and this process's CPU use. Nothing
-//   is encoded or sent, so rates and latencies are 0; the local frame snapshot holds the start
-//   and end of the stand-in's own report step, one frame a report. A capture collects
-//   the reports from start to stop into StatsCapture-<id>.json in the output folder.
+//   is encoded or sent, so rates and latencies are 0; one frame a report: the local snapshot holds
+//   the start and end of the stand-in's own report step, each receiver's snapshot of the same
+//   frame the time its report was made. A capture collects the reports from start to stop into
+//   StatsCapture-<id>.json in the output folder.
 // - The virtual audio device is present while the installer stand-in's record
 //   (LocalApplicationData/ZaltefenVAD/device.id) exists.
 using System;
@@ -32,7 +33,7 @@ internal static unsafe partial class Module1
     const double MediaDurationSeconds = 600;
     const string RecentYouTubeLinksKey = "RecentYouTubeLinks";
 
-    internal sealed class CaptureState { public int Type; public int DisplayIndex; public long Hwnd; public bool RenderCursor; public bool LostReported; }
+    internal sealed class CaptureState { public int Type; public int DisplayIndex; public long Hwnd; public bool RenderCursor; }
     internal sealed class AnnotationState { public int Tool; public string StrokeColor = "#FF0000"; public string FillColor = "#00000000"; }
     internal sealed class MediaState
     {
@@ -252,7 +253,6 @@ internal static unsafe partial class Module1
         state.DisplayIndex = capture->displayIndex;
         state.Hwnd = capture->hwnd;
         state.RenderCursor = capture->renderCursor != 0;
-        state.LostReported = false;
         engine.Media.IsMediaOnly = false;
         if (sourceChanged) DismissAnnotationOverlay(engine);
         Log(_SQLogLevel.SQLOG_LEVEL_INFO, "DTSender", "Capture type " + state.Type + ", display " + state.DisplayIndex + ", window " + state.Hwnd);
@@ -265,18 +265,19 @@ internal static unsafe partial class Module1
         return (bool?)Customization["extendedDesktopAllowed"] ?? true;
     }
 
+    /// <summary>Content that is gone stops sharing: every receiver disconnects.</summary>
     static void CheckLostContent(Engine engine)
     {
         CaptureState state = engine.Capture;
-        if (state.LostReported || engine.Media.IsMediaOnly || !engine.Receivers.Any(r => Info((__APDevice*)r).Connected == 1)) return;
+        if (engine.Media.IsMediaOnly || !engine.Receivers.Any(r => Info((__APDevice*)r).Connected == 1)) return;
         string message = null;
         if (state.Type == CaptureApplication && !WindowExists(state.Hwnd)) message = "The shared application window was closed.";
         else if (state.Type == CaptureExtendedDesktop && !SQExtFramebufferDriverExists()) message = "Failed to start extended display driver.";
         if (message == null) return;
-        state.LostReported = true;
         _SQString* str = ToNativeString(message);
         engine.Sender.lostContent?.Invoke(engine.Context, str);
         SQObjectRelease(str);
+        DisconnectAll(engine);
     }
 
     // ---- YouTube media ----
@@ -443,19 +444,21 @@ internal static unsafe partial class Module1
         long micros = (now - new DateTime(1970, 1, 1)).Ticks / 10;
         var labels = new List<string> { LocalStatsLabel };
         labels.AddRange(engine.Receivers.Where(r => Info((__APDevice*)r).Connected == 1).Select(r => Info((__APDevice*)r).Name));
-        ulong* stamps = stackalloc ulong[2];
+        ulong* stamps = stackalloc ulong[3];
         stamps[0] = tickStart;
         stamps[1] = (ulong)((DateTime.UtcNow - new DateTime(1970, 1, 1)).Ticks / 10);
         engine.FramesReported++;
         foreach (string label in labels)
         {
-            _DTStatsReportNode node = new _DTStatsReportNode { label = ToNativeString(label) };
-            if (label == LocalStatsLabel)
+            bool local = label == LocalStatsLabel;
+            stamps[2] = (ulong)((DateTime.UtcNow - new DateTime(1970, 1, 1)).Ticks / 10);
+            _DTStatsReportNode node = new _DTStatsReportNode
             {
-                node.frameLifetimeSnapshotCount = 2;
-                node.frameLifetimeSnapshot = stamps;
-                node.frameLifetimeSnapshotIndex = engine.FramesReported;
-            }
+                label = ToNativeString(label),
+                frameLifetimeSnapshotCount = local ? 2 : 1,
+                frameLifetimeSnapshot = local ? stamps : stamps + 2,
+                frameLifetimeSnapshotIndex = engine.FramesReported,
+            };
             _DTStatsReport report = new _DTStatsReport
             {
                 localTimeSeconds = (ulong)(micros / 1000000),

@@ -29,6 +29,17 @@ namespace Ditto
         }
 
         /// <summary>
+        /// However it is closed, the tool goes back to none.
+        /// </summary>
+        private void Window_Closed(object sender, System.EventArgs e)
+        {
+            if (DittoNativeInstance != null)
+            {
+                DittoNativeInstance.SetAnnotationTool(0);
+            }
+        }
+
+        /// <summary>
         /// Hands the saved colours to the native side and shows them on the buttons.
         /// </summary>
         private void ApplyColors()

@@ -224,6 +224,11 @@ namespace Ditto
         private PasswordWindow TextFieldWindowInstance = null;
 
         /// <summary>
+        /// The receiver that last asked for its password and has not connected since.
+        /// </summary>
+        private SQMDNSService PasswordAskedForDevice = null;
+
+        /// <summary>
         /// The instance of the report reference token window, if open, used for showing
         /// the report reference token.
         /// </summary>
@@ -667,9 +672,9 @@ namespace Ditto
                 }
             }
 
-            // This re-arms the single-pick branch in ShareDestinationsListBox_SelectionChanged.
+            // Select All re-arms the single-pick branch in ShareDestinationsListBox_SelectionChanged.
             // The next removal from the list makes that receiver the only one selected.
-            ShareDestinationsSelectAll = true;
+            ShareDestinationsSelectAll = this.ShareDestinationsSelectAllButtonIsSelectAll;
             DittoNativeInstance.SetAllDevicesToSpecificConnect(this.ShareDestinationsSelectAllButtonIsSelectAll);
             UpdateShareDestinationsButtonText();
             ShareDestinationsListBoxIsReverting = false;
@@ -1321,7 +1326,7 @@ namespace Ditto
                     PasswordWindowInstance.Device.SavedPassword = PasswordWindowInstance.Password;
                     
                     // When saving is chosen, the password is stored on the device object and in
-                    // settings before the native layer gets it. Later requests for this device are
+                    // settings before the native layer gets it. Later connects to this device are
                     // then answered in DTNativeWantsPasswordCallback without a prompt.
                     DittoSettings.SetSavedPasswordForDevice(PasswordWindowInstance.Password, PasswordWindowInstance.Device);
                 }
@@ -1938,6 +1943,8 @@ namespace Ditto
                 // OrderBy gives a sorted sequence, not an observable collection, so later edits to
                 // Destinations reach the list only through another rebuild.
                 ShareDestinationsListBox.ItemsSource = Destinations.OrderBy(f => f.DisplayName);
+                // Every receiver is chosen above, so every one shows selected.
+                ShareDestinationsListBox.SelectAll();
             }
             ShareDestinationsListBoxIsReverting = false;
 
@@ -2102,6 +2109,9 @@ namespace Ditto
             RoomCodeTextBoxWatermark.Text = "ROOM CODE";
             ShareLeaveRoomButtonText.Text = "Leave Room";
             ErrorLeaveRoomButtonText.Text = "Leave Room";
+            RoomCodeConnectButton.Title = "Connect";
+            StartSharingButton.Title = "Start Sharing";
+            StopSharingButton.Title = "Stop Sharing";
         }
 
         private void ApplyProductVariantResources()
@@ -3257,7 +3267,7 @@ namespace Ditto
             else
             {
                 DisconnectAll();
-                ShowErrorScreen(App.GetLanguageString("ErrorMessage_NetworkNotReachable").Replace("||APPNAME||", "Ditto"), ErrorState.Default);
+                ShowErrorScreen(App.GetLanguageString("ErrorMessage_NetworkNotReachable").Replace("||APPNAME||", "Ditto"), ErrorState.Network);
                 SetUiInSharingMode(false);
             }
         }
@@ -3368,6 +3378,7 @@ namespace Ditto
         {
             Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
             {
+                PasswordAskedForDevice = null;
                 // Update UI
                 SetUiInSharingMode(true);
             }));
@@ -3502,9 +3513,9 @@ namespace Ditto
                 // Look for saved password, and use it if available
                 string password = DittoSettings.GetSavedPasswordForDevice(device);
 
-                // A saved password is sent without asking. Otherwise the password window asks the
-                // user.
-                if (string.IsNullOrEmpty(password))
+                // A saved password is sent without asking, once: when the receiver asks again before
+                // it connects, the password window asks the user.
+                if (string.IsNullOrEmpty(password) || device == PasswordAskedForDevice)
                 {
                     ShowPasswordWindow(device);
                 }
@@ -3512,6 +3523,7 @@ namespace Ditto
                 {
                     DittoNativeInstance.SetPasswordForDevice(password, device);
                 }
+                PasswordAskedForDevice = device;
             }));
         }
 

@@ -405,7 +405,10 @@ namespace ZaltefenWPFObjects
         }
     }
 
-    /// <summary>Calls back with the window's position each time it moves (and is resized, if tracked).</summary>
+    /// <summary>
+    /// Calls back with the window's position each time it moves (and is resized, if tracked), once
+    /// it is loaded: the placement WPF makes while showing it is not reported.
+    /// </summary>
     public class ZaltefenWPFWindowPositionTracker
     {
         public bool TrackSize = true;
@@ -413,10 +416,16 @@ namespace ZaltefenWPFObjects
         public static ZaltefenWPFWindowPositionTracker BeginTrackingWindowPosition(Window window, Action<Window, WindowPosition> positionChanged)
         {
             var tracker = new ZaltefenWPFWindowPositionTracker();
-            window.LocationChanged += (sender, e) => positionChanged(window, new WindowPosition(window));
+            window.LocationChanged += (sender, e) =>
+            {
+                if (window.IsLoaded)
+                {
+                    positionChanged(window, new WindowPosition(window));
+                }
+            };
             window.SizeChanged += (sender, e) =>
             {
-                if (tracker.TrackSize)
+                if (tracker.TrackSize && window.IsLoaded)
                 {
                     positionChanged(window, new WindowPosition(window));
                 }

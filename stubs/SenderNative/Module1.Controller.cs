@@ -578,16 +578,6 @@ internal static unsafe partial class Module1
             PostForDevice(engine, device, () => engine.Sender.displayError?.Invoke(engine.Context, ErrorFailedToConnect, device));
             return;
         }
-        if (engine.Capture.Type == CaptureNone && !engine.Media.IsMediaOnly)
-        {
-            engine.Post(() =>
-            {
-                _SQString* message = ToNativeString("Nothing to share: choose a display, an application window or a YouTube link.");
-                engine.Sender.negotiationsError?.Invoke(engine.Context, message);
-                SQObjectRelease(message);
-            });
-            return;
-        }
         info.Connecting = 1;
         if (!engine.Media.IsMediaOnly) SetStatus(engine, StatusConnecting);
         if (info.Password != null && info.SavedPassword != info.Password)

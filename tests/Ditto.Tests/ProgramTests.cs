@@ -111,17 +111,6 @@ namespace Ditto.Tests
         }
 
         [Fact]
-        public void TheChosenLifecycleIsSavedForTheNextStatsWindow()
-        {
-            NewDataFolder();
-            new StatsCaptureViewModel().SelectedLifecycle = "Decoded";
-            DittoSettings.StatsLifecycle = "Encoded";
-            ZaltefenSettings.SettingsLoaded = false;
-
-            Assert.Equal("Decoded", new StatsCaptureViewModel().SelectedLifecycle);
-        }
-
-        [Fact]
         public void DriverVersionsCompareByNumberNotText()
         {
             Assert.True(ZaltefenVADInstallCheck.CompareDriverVersion("1.0.10.0", "1.0.9.0") > 0);

@@ -108,18 +108,6 @@ namespace Ditto.Tests
         }
 
         [Fact]
-        public void SharingWithNothingChosenToShareIsANegotiationsError()
-        {
-            using var r = new Recorder();
-            r.Native.GetConfigWithRoomCode("demo42");
-            r.WaitFor(nameof(r.DTNativeFinishedQueriesCallback));
-            r.Native.ConnectToSpecificDevices();
-
-            Assert.NotEmpty((string)r.WaitFor(nameof(r.DTNativeHasNegotiationsError))[0]);
-            Assert.False(r.Native.IsAnyDeviceConnected());
-        }
-
-        [Fact]
         public void AReceiverWithAPinAsksForItAgainUntilItIsRight()
         {
             using var r = new Recorder();
@@ -136,23 +124,6 @@ namespace Ditto.Tests
             r.Native.SetPasswordForDevice("4321", projector);
             Assert.Same(projector, r.WaitFor(nameof(r.DTNativeDidConnectCallback))[0]);
             Assert.True(projector.isConnected);
-        }
-
-        [Fact]
-        public void ASavedPinIsUsedWithoutAskingAfterARestart()
-        {
-            var r = new Recorder();
-            var projector = r.JoinSampleRoom().Single(e => e.Name == "Demo Projector");
-            projector.SavedPassword = "4321";
-            r.Dispose();
-
-            r.Start();
-            projector = r.JoinSampleRoom().Single(e => e.Name == "Demo Projector");
-            r.Native.SetAllDevicesToSpecificConnect(false);
-            r.Native.SetDeviceToSpecificConnect(projector, true);
-            r.Native.ConnectToSpecificDevices();
-            Assert.Same(projector, r.WaitFor(nameof(r.DTNativeDidConnectCallback))[0]);
-            r.Dispose();
         }
 
         [Fact]

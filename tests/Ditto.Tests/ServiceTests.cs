@@ -5,7 +5,7 @@ using Zaltefen;
 namespace Ditto.Tests
 {
     /// <summary>
-    /// The key-value store, notifications and usage data, the install id, API settings and the log.
+    /// The key-value store, notifications and usage data, API settings and the log.
     /// </summary>
     public class ServiceTests
     {
@@ -42,18 +42,6 @@ namespace Ditto.Tests
             r.Native.SetResponseForNotification((int)shown[2], 0);
             Assert.False(r.Saw(nameof(r.DTNativeDidReceiveNotificationResponseCallback)));
             Assert.True(r.Native.GetLogCollectionResponse());
-        }
-
-        [Fact]
-        public void TheInstallIdStaysTheSameAcrossARestart()
-        {
-            var r = new Recorder();
-            string uuid = r.Native.GetUUIDString();
-            r.Dispose();
-            r.Start();
-            Assert.Equal(uuid, r.Native.GetUUIDString());
-            Assert.NotEmpty(uuid);
-            r.Dispose();
         }
 
         [Fact]

@@ -749,21 +749,12 @@ namespace DittoNative
             Module1.DTSenderControllerSetVideoCapture(controller, captureMethod, audioCaptureMethod);
         }
 
-        /// <summary>
-        /// False, with the selection left as it was, for an index the display list doesn't hold.
-        /// </summary>
-        unsafe public bool SetSelectedDisplay(int displayIndex, bool renderCursor)
+        unsafe public void SetSelectedDisplay(int displayIndex, bool renderCursor)
         {
             APDisplayItems.UpdateDisplays();
-            if (displayIndex < 0 || displayIndex >= APDisplayItems.GlobalMonitorCount())
-            {
-                Logger.W("DittoNative", "No display at index " + displayIndex);
-                return false;
-            }
             tagRECT rect = APDisplayItems.RectForMonitorAtIndex(displayIndex);
             lastActiveRect = new APRect(rect.left, rect.top, rect.right, rect.bottom);
             UpdateCaptureMethod(SQCaptureType.SQCaptureTypeDisplay, displayIndex, null, renderCursor);
-            return true;
         }
 
         unsafe public void SetSelectedApplication(int hwnd, bool renderCursor)

@@ -33,10 +33,8 @@ internal static unsafe partial class Module1
         public int ApiPort;
         public bool ApiUseHttps = true;
         public bool FullApiLogging;
-        public int Status;
         public float Volume = 1.0f;
         public JObject Room;
-        public string RoomCode;
         public List<IntPtr> Receivers = new List<IntPtr>();
         public __APDevice* PasswordDevice;
         public readonly Dictionary<string, string>[] Stores = { new Dictionary<string, string>(), new Dictionary<string, string>() };
@@ -142,7 +140,6 @@ internal static unsafe partial class Module1
 
     static void SetStatus(Engine engine, int status)
     {
-        engine.Status = status;
         engine.Post(() => engine.Sender.statusChanged?.Invoke(engine.Context, status));
     }
 
@@ -194,7 +191,6 @@ internal static unsafe partial class Module1
             SetStatus(engine, StatusReadyToConnect);
             return;
         }
-        engine.RoomCode = code;
         ApplyRoom(engine, room);
         RememberRoomCode(engine, code, (string)room["roomName"] ?? code);
         engine.Post(() => { if (engine.HasConfig) engine.Config.configSucceeded?.Invoke(engine.Context); });
@@ -213,7 +209,6 @@ internal static unsafe partial class Module1
             Log(_SQLogLevel.SQLOG_LEVEL_ERROR, "DTConfig", "Config info could not be parsed");
             return false;
         }
-        engine.RoomCode = (string)room["roomCode"] ?? "";
         ApplyRoom(engine, room);
         QueryReceivers(engine);
         return true;
@@ -231,7 +226,6 @@ internal static unsafe partial class Module1
             if (!(room["receivers"] is JArray)) return null;
             // What the engine reads later is read here once, so a value of another type refuses the room.
             foreach (JObject entry in room["receivers"].OfType<JObject>()) ReadReceiver(entry, new DeviceInfo());
-            _ = (string)room["roomCode"];
             _ = (string)room["roomName"];
             _ = (bool?)room["overrideUsageData"];
             _ = (double?)room.SelectToken("customization.backgroundColorOffset");

@@ -28,7 +28,7 @@ using Newtonsoft.Json;
 
 internal static unsafe partial class Module1
 {
-    internal const int CaptureNone = 0, CaptureDisplay = 1, CaptureApplication = 2, CaptureExtendedDesktop = 3;
+    internal const int CaptureDisplay = 1, CaptureApplication = 2, CaptureExtendedDesktop = 3;
     internal const int MediaErrorNone = 0, MediaErrorInvalidLink = 1, MediaErrorVideoUnavailable = 2, MediaErrorReceiverUnsupported = 3, MediaErrorPlaybackFailed = 4;
     const double MediaDurationSeconds = 600;
     const string RecentYouTubeLinksKey = "RecentYouTubeLinks";

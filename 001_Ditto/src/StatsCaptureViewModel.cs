@@ -285,8 +285,9 @@ namespace Ditto
         }
 
         /// <summary>
-        /// Thresholds are decimal: 0 gives "0.00 Kbps", 500 gives "500.00 Bps", 2,500,000 gives
-        /// "2.50 Mbps". "N2" uses the current culture's separators.
+        /// Input is bytes per second; thresholds are decimal and Kbps/Mbps count bits: 0 gives
+        /// "0.00 Kbps", 500 gives "500.00 Bps", 2,500,000 gives "20.00 Mbps". "N2" uses the current
+        /// culture's separators.
         /// </summary>
         string FormatBitrate(double rate)
         {
@@ -295,9 +296,9 @@ namespace Ditto
             else if (rate < 1000)
                 return rate.ToString("N2") + " Bps";
             else if (rate < 1000000)
-                return (rate / 1000).ToString("N2") + " Kbps";
+                return (rate * 8 / 1000).ToString("N2") + " Kbps";
             else
-                return (rate / 1000000).ToString("N2") + " Mbps";
+                return (rate * 8 / 1000000).ToString("N2") + " Mbps";
         }
 
         string FormatFrameRate(double rate)

@@ -101,7 +101,7 @@ namespace Ditto.Tests
             };
             model.RemoteReport = new StatsReport { Nodes = new StatsReportNode[0] };
 
-            Assert.Equal("2.50 Mbps", model.TXRate);
+            Assert.Equal("20.00 Mbps", model.TXRate);
             Assert.Equal("1 ms", model.GrabLatency);
             Assert.Equal("30.00", model.TXFrames);
             Assert.Equal("0 µs", model.LocalTransitLatency);

@@ -267,10 +267,10 @@ namespace Ditto
             if (exception == null)
                 exception = new Exception("UNHANDLED EXCEPTION FROM CURRENT DOMAIN", null);
 
-            // Handle the converted exception from the AppDomain.
-            GracefullyHandleException(exception);
+            // Handle the converted exception from the AppDomain, on the UI thread that owns the windows.
+            Dispatcher.Invoke(() => GracefullyHandleException(exception));
 
-            Application.Current.Shutdown();
+            Dispatcher.Invoke(() => Application.Current.Shutdown());
         }
         private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
@@ -295,9 +295,9 @@ namespace Ditto
             if (OpenExceptionMessageCount >= MAXOPENEXCEPTIONMESSAGECOUNT) return;
             // Log the exception    
             DateTime errorDateTime = DateTime.Now;
-            // The file name uses the 12-hour "hh" format. For example, 2:05:09 PM on a given day
-            // gives ...020509.log, the same stamp as 2:05:09 AM.
-            string tempFilename = APPNAME.Replace(" ", "") + "Error_" + errorDateTime.ToString("yyyyMMddhhmmss") + ".log";
+            // The file name uses the 24-hour "HH" format. For example, 2:05:09 PM on a given day
+            // gives ...140509.log.
+            string tempFilename = APPNAME.Replace(" ", "") + "Error_" + errorDateTime.ToString("yyyyMMddHHmmss") + ".log";
             string path = Path.Combine(ZaltefenWindowsEnvironment.GetDefaultOutputFileDirectory(DittoRegistrySettings.UseRoamingFolder), tempFilename);
             using (TextWriter tw = new StreamWriter(path, true))
             {
@@ -993,16 +993,17 @@ namespace Ditto
                             DittoStartupLogWriteLine("Writing file: " + resourceFilePath);
                             try
                             {
-                                // If Write throws, the stream is not closed, and a partly written
-                                // file can be left behind.
-                                BinaryWriter bw2 = new BinaryWriter(File.Create(resourceFilePath));
+                                // If Write throws, the stream is still closed, and the partly written
+                                // file is deleted below so that a later start writes it again.
+                                using BinaryWriter bw2 = new BinaryWriter(File.Create(resourceFilePath));
                                 bw2.Write(data);
                                 bw2.Flush();
                                 bw2.Close();
                             }
                             catch (Exception ex)
                             {
-                                MessageBox.Show(GetLanguageString("ErrorMessage_UnableToInstallTempFiles").Replace("||APPNAME||", APPNAME));
+                                if (File.Exists(resourceFilePath)) File.Delete(resourceFilePath);
+                                MessageBox.Show(GetLanguageString("ErrorMessage_UnableToInstallTempFiles").Replace("||APPNAME||", APPNAME).Replace("||SUPPORTEMAIL||", SUPPORTEMAIL));
                                 DittoStartupLogWriteLine("Unable to write necesary temporary file.");
                                 DittoStartupLogWriteLine("File: " + resourceFilePath);
                                 DittoStartupLogWriteLine("Exception: " + ex.Message);

@@ -97,13 +97,13 @@ namespace Ditto
             }
 
             double speed = 20.0; // pixels per second
-            double duration = fullDistance / speed;
+            double duration = -to / speed;
 
             DoubleAnimation anim = new DoubleAnimation
             {
                 From = from,
                 To = to,
-                Duration = new Duration(TimeSpan.FromSeconds(5)),
+                Duration = new Duration(TimeSpan.FromSeconds(duration)),
                 AutoReverse = false,
                 RepeatBehavior = new RepeatBehavior(1),
             };

@@ -47,6 +47,9 @@ namespace Ditto
                 return _AdvancedLogging;
             }
             set {
+                if (!SettingsLoaded)
+                    LoadSettings();
+
                 _AdvancedLogging = value;
             }
         }
@@ -60,6 +63,9 @@ namespace Ditto
                 return _AnnotationStrokeColor;
             }
             set {
+                if (!SettingsLoaded)
+                    LoadSettings();
+
                 _AnnotationStrokeColor = value;
             }
         }
@@ -73,6 +79,9 @@ namespace Ditto
                 return _AnnotationFillColor;
             }
             set {
+                if (!SettingsLoaded)
+                    LoadSettings();
+
                 _AnnotationFillColor = value;
             }
         }
@@ -86,6 +95,9 @@ namespace Ditto
                 return _StatsLifecycle;
             }
             set {
+                if (!SettingsLoaded)
+                    LoadSettings();
+
                 _StatsLifecycle = value;
             }
         }

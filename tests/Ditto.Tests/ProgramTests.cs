@@ -46,9 +46,9 @@ namespace Ditto.Tests
         public void AnUnparsableColourSettingLeavesTheSettingsUnloaded()
         {
             string folder = NewDataFolder();
-            DittoSettings.AnnotationStrokeColor = System.Drawing.Color.Red;
             Directory.CreateDirectory(folder);
             File.WriteAllLines(Path.Combine(folder, "Settings.txt"), new[] { "AnnotationStrokeColor=red" });
+            DittoSettings.AnnotationStrokeColor = System.Drawing.Color.Red;
 
             DittoSettings.LoadSettings();
 

@@ -365,6 +365,7 @@ namespace Zaltefen {
             if (AudioDriverFinishedInstallingEvent != null) {
                 AudioDriverFinishedInstallingEvent();
             }
+            process.Dispose();
         }
 
         /// <summary>
@@ -379,8 +380,8 @@ namespace Zaltefen {
                 // The provider filter keeps the enumeration small. Drivers from other providers
                 // are never examined.
                 ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_PnPSignedDriver WHERE DriverProviderName LIKE '%Zaltefen%'");
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-                ManagementObjectCollection results = searcher.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                using ManagementObjectCollection results = searcher.Get();
 
                 foreach (ManagementObject driver in results) {
                     string infName = driver["InfName"]?.ToString();
@@ -409,16 +410,16 @@ namespace Zaltefen {
                 ManagementScope scope = new ManagementScope(@"\\.\root\cimv2");
                 scope.Connect();
                 ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_PnPSignedDriver WHERE DriverProviderName LIKE '%Zaltefen%'");
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-                ManagementObjectCollection results = searcher.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                using ManagementObjectCollection results = searcher.Get();
 
                 foreach (ManagementObject driver in results) {
                     string infName = driver["InfName"]?.ToString();
                     string driverName = driver["DriverName"]?.ToString();
                     string hardwareId = driver["HardWareID"]?.ToString();
-                    // Unlike the other properties, a null DriverVersion throws here. The catch
-                    // then turns that into a null result.
-                    string driverVersion = driver["DriverVersion"].ToString();
+                    // Like the other properties, a null DriverVersion gives null; a match without one
+                    // returns null.
+                    string driverVersion = driver["DriverVersion"]?.ToString();
 
                     if ((infName != null && infName.ToLower().Contains(infFileName.ToLower())) || (driverName != null && driverName.ToLower().Contains(infFileName.ToLower())) || (hardwareId != null && hardwareId.ToLower().Contains(infFileName.ToLower()))) {
 

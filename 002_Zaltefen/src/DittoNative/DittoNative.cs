@@ -178,9 +178,9 @@ namespace DittoNative
         }
 
         public unsafe void ClearValueInKVStore(string key, bool useSecure) {
-            // The native key string is not released here, unlike in GetConfigWithRoomCode.
             var keyStr = Module1.ToNativeString(key);
             Module1.DTSenderControllerClearValueInKVStore(controller, keyStr, useSecure);
+            Module1.SQObjectRelease(keyStr);
 		}
 
         unsafe public void ConnectToDevice(SQMDNSService device) {
@@ -246,16 +246,25 @@ namespace DittoNative
 		    return foundDevice;
 		}
 
+        /// <summary>
+        /// Wraps the native C string as an SQString, converts it and releases the temporary SQString.
+        /// </summary>
+        unsafe static string FromNativeCString(sbyte* cString)
+        {
+            _SQString* str = Module1.SQStringWithCString(cString, 0);
+            string value = Module1.FromNativeString(str);
+            Module1.SQObjectRelease(str);
+            return value;
+        }
+
         unsafe public string GetCustomizationBrandingBackgroundColorBegin()
         {
-		    // Wraps the native C string as an SQString and converts it; the temporary SQString is
-		    // not released here.
-		    return Module1.FromNativeString(Module1.SQStringWithCString(Module1.DTCustomizationGetBrandingBackgroundColorBegin(), 0));
+		    return FromNativeCString(Module1.DTCustomizationGetBrandingBackgroundColorBegin());
 		}
 
         unsafe public string GetCustomizationBrandingBackgroundColorEnd()
         {
-		    return Module1.FromNativeString(Module1.SQStringWithCString(Module1.DTCustomizationGetBrandingBackgroundColorEnd(), 0));
+		    return FromNativeCString(Module1.DTCustomizationGetBrandingBackgroundColorEnd());
 		}
 
         unsafe public double GetCustomizationBrandingBackgroundColorOffset()
@@ -265,22 +274,22 @@ namespace DittoNative
 
         unsafe public string GetCustomizationBrandingHighlightColor()
         {
-		    return Module1.FromNativeString(Module1.SQStringWithCString(Module1.DTCustomizationGetBrandingHighlightColor(), 0));
+		    return FromNativeCString(Module1.DTCustomizationGetBrandingHighlightColor());
 		}
 
         unsafe public string GetCustomizationBrandingConnectText()
         {
-		    return Module1.FromNativeString(Module1.SQStringWithCString(Module1.DTCustomizationGetBrandingConnectText(), 0));
+		    return FromNativeCString(Module1.DTCustomizationGetBrandingConnectText());
 		}
 
         unsafe public string GetCustomizationBrandingConnectTextColor()
         {
-		    return Module1.FromNativeString(Module1.SQStringWithCString(Module1.DTCustomizationGetBrandingConnectTextColor(), 0));
+		    return FromNativeCString(Module1.DTCustomizationGetBrandingConnectTextColor());
 		}
 
         unsafe public string GetCustomizationCompanyDisplayName()
         {
-		    return Module1.FromNativeString(Module1.SQStringWithCString(Module1.DTCustomizationGetCompanyDisplayName(), 0));
+		    return FromNativeCString(Module1.DTCustomizationGetCompanyDisplayName());
 		}
 
         unsafe public bool GetCustomizationInfoButtonOpensHelpURL()
@@ -290,7 +299,7 @@ namespace DittoNative
 
         unsafe public string GetCustomizationHelpURL()
         {
-		    return Module1.FromNativeString(Module1.SQStringWithCString(Module1.DTCustomizationGetHelpURL(), 0));
+		    return FromNativeCString(Module1.DTCustomizationGetHelpURL());
 		}
 
         unsafe public string GetDefaultHelpMessage()
@@ -422,7 +431,9 @@ namespace DittoNative
         unsafe public string GetValueFromSQKVStore(string key, bool useSecure)
         {
             var keyStr = Module1.ToNativeString(key);
-            return Module1.FromNativeString(Module1.DTSenderControllerGetValueFromKVStoreAsString(controller, keyStr, useSecure));
+            string value = Module1.FromNativeString(Module1.DTSenderControllerGetValueFromKVStoreAsString(controller, keyStr, useSecure));
+            Module1.SQObjectRelease(keyStr);
+            return value;
 		}
         unsafe public void SetAPIHostAndPort(string host, int port)
         {
@@ -470,6 +481,8 @@ namespace DittoNative
             var keyStr = Module1.ToNativeString(key);
             var valueStr = Module1.ToNativeString(value);
             Module1.DTSenderControllerStoreValueInKVStore(controller, keyStr, valueStr, useSecure, deferPersist);
+            Module1.SQObjectRelease(keyStr);
+            Module1.SQObjectRelease(valueStr);
 		}
 
         unsafe public void SetVolumeLevel(float volumeLevel) {

@@ -50,7 +50,8 @@ namespace Zaltefen
 
         public void ReleaseManagedResources()
         {
-            ReleaseNativeResources();
+            // The wrapper holds no managed resources of its own; the native device is released by
+            // ReleaseNativeResources.
         }
 
         public void ReleaseNativeResources()

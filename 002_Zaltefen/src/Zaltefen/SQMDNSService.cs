@@ -61,14 +61,14 @@ namespace Zaltefen
         } }
 
         /// <summary>
-        /// Managed and native release are split by whether Dispose was called explicitly.
+        /// Managed resources are released only when Dispose was called explicitly; the native
+        /// device is released either way.
         /// </summary>
         protected void Dispose(bool disposing) {
             if (disposing) {
                 ReleaseManagedResources();
-            } else {
-                ReleaseNativeResources();
             }
+            ReleaseNativeResources();
         }
 
         public void Dispose() {

@@ -1193,7 +1193,7 @@ namespace Ditto
                                     // The three-character minimum is checked before the trims
                                     // below, so the code that is kept can be shorter. An empty
                                     // result leaves ConnectCode empty, and no connect is started.
-                                    if (!string.IsNullOrWhiteSpace(sectionRoomCode) && sectionRoomCode.Length >= 3)
+                                    if (!string.IsNullOrWhiteSpace(sectionRoomCode) && sectionRoomCode.Length >= App.MINROOMCODELENGTH)
                                     {
                                         string spaceString = " ";
                                         // The code is cut at the first space, then at the first
@@ -1216,7 +1216,7 @@ namespace Ditto
                                     }
                                     else
                                     {
-                                        Logger.W(TAG, "[UX] [DT] [RMCD] Invalid room code in file name (cannot be empty, must be greater than " + "3" + " characters)");
+                                        Logger.W(TAG, "[UX] [DT] [RMCD] Invalid room code in file name (cannot be empty, must be greater than " + App.MINROOMCODELENGTH + " characters)");
                                     }
                                 }
                                 else

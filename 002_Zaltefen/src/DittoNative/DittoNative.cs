@@ -236,7 +236,7 @@ namespace DittoNative
 			    // The null check is done on the local copy but the loop reads the field, so both
 			    // must refer to the same list.
 			    for (int i = 0; i < configDevices.Count; ++i) {
-				    SQMDNSService aDevice = (SQMDNSService)configDevices[i];
+				    SQMDNSService aDevice = configDevices[i];
 				    if (Module1.APDeviceEquals(device, aDevice.nativeDevice) != 0) { 
 					    foundDevice = aDevice;
 					    break;
@@ -304,16 +304,12 @@ namespace DittoNative
 
         unsafe public string GetDefaultHelpMessage()
         {
-            var helpMessage = Module1.DTSenderControllerGetDefaultHelpMessage();
-            string str = Module1.FromNativeString(helpMessage);
-            return str;
+            return Module1.FromNativeString(Module1.DTSenderControllerGetDefaultHelpMessage());
         }
 
         unsafe public string GetGenericReceiverTerm()
         {
-            var helpMessage = Module1.DTSenderControllerGetGenericReceiverTerm();
-            string str = Module1.FromNativeString(helpMessage);
-            return str;
+            return Module1.FromNativeString(Module1.DTSenderControllerGetGenericReceiverTerm());
         }
 
         unsafe public SQMDNSService GetDeviceWithNativeDevice(__APDevice* device)
@@ -445,8 +441,7 @@ namespace DittoNative
             Module1.DTSenderControllerSetApiHostAndPort(controller, hostStr, port);
             // The buffer is freed after the SQString is created, so this code assumes SQString
             // keeps its own copy of the text.
-            IntPtr hptr = new IntPtr(hostChar);
-		    System.Runtime.InteropServices.Marshal.FreeHGlobal(hptr);
+		    Marshal.FreeHGlobal(hostPtr);
             Module1.SQObjectRelease(hostStr);
         }
         
@@ -468,8 +463,7 @@ namespace DittoNative
             sbyte* passwordChar = (sbyte *)passwordPtr.ToPointer();
             _SQString *passwordStr = Module1.SQStringWithCString(passwordChar, 0);
             Module1.DTSenderControllerSetPassword(controller, passwordStr);
-            IntPtr hptr = new IntPtr(passwordChar);
-		    System.Runtime.InteropServices.Marshal.FreeHGlobal(hptr);
+		    Marshal.FreeHGlobal(passwordPtr);
             Module1.SQObjectRelease(passwordStr);
         }
 
@@ -926,6 +920,5 @@ namespace DittoNative
         {
             Module1.DTSenderControllerStopStatsCapture(controller);
         }
-
-        };
+    }
 }

@@ -73,7 +73,7 @@ namespace Zaltefen
             _SQLogLevel sqLevel;
             switch (level) {
                 case LogLevel.W:
-                    sqLevel = _SQLogLevel.SQLOG_LEVEL_WARNING;;
+                    sqLevel = _SQLogLevel.SQLOG_LEVEL_WARNING;
                     break;
                 case LogLevel.I:
                     sqLevel = _SQLogLevel.SQLOG_LEVEL_INFO;
@@ -99,12 +99,8 @@ namespace Zaltefen
             // The native logger must not keep the tag or message pointers, because both buffers
             // are freed immediately afterwards.
             Module1.SQLog(sqLevel, tagChar, 0, 0, messageChar, 0);
-            // The pointers are wrapped back into IntPtr values so the same HGlobal blocks can be
-            // released.
-            IntPtr mptr = new IntPtr(messageChar);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(mptr);
-            IntPtr tptr = new IntPtr(tagChar);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(tptr);
+            Marshal.FreeHGlobal(messageIntPtr);
+            Marshal.FreeHGlobal(tagIntPtr);
         }
     }
 }

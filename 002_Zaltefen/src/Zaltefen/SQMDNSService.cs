@@ -51,13 +51,11 @@ namespace Zaltefen
         
         public unsafe bool isConnected { get {
             // The native call reports state as an int, and only 1 counts as true.
-            bool retVal = (Module1.APDeviceIsConnected(nativeDevice) == 1);
-            return retVal;
+            return Module1.APDeviceIsConnected(nativeDevice) == 1;
         } }
         
         public unsafe bool isConnecting { get {
-            bool retVal = (Module1.APDeviceIsConnecting(nativeDevice) == 1);
-            return retVal;
+            return Module1.APDeviceIsConnecting(nativeDevice) == 1;
         } }
 
         /// <summary>

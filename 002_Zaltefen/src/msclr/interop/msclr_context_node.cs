@@ -12,12 +12,12 @@ namespace msclr.interop
 
         private void cleanup()
         {
-            Module1.DeleteArray((void*)_ptr);
+            Module1.DeleteArray(_ptr);
         }
 
         private void actual_cleanup()
         {
-            Module1.DeleteArray((void*)_ptr);
+            Module1.DeleteArray(_ptr);
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace msclr.interop
         {
             if (bDisposing)
             {
-                Module1.DeleteArray((void*)_ptr);
+                Module1.DeleteArray(_ptr);
             }
             else
             {

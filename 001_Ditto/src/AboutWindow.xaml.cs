@@ -27,7 +27,7 @@ namespace Ditto
             DesignedAndDevelopedByCompanyText.Text = App.CompanyName;
             VersionProductText.Text = "Ditto";
             VersionProductRegisteredText.Text = "®";
-            DesginedAndDevelopedRegisteredText.Text = "®";
+            DesignedAndDevelopedRegisteredText.Text = "®";
             this.ApplyLocalization();
             // The update button is collapsed in XAML and shown only for installed copies.
             if (App.IsInstalled)

@@ -995,10 +995,10 @@ namespace Ditto
                             {
                                 // If Write throws, the stream is still closed, and the partly written
                                 // file is deleted below so that a later start writes it again.
-                                using BinaryWriter bw2 = new BinaryWriter(File.Create(resourceFilePath));
-                                bw2.Write(data);
-                                bw2.Flush();
-                                bw2.Close();
+                                using BinaryWriter bw = new BinaryWriter(File.Create(resourceFilePath));
+                                bw.Write(data);
+                                bw.Flush();
+                                bw.Close();
                             }
                             catch (Exception ex)
                             {

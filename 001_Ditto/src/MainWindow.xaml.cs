@@ -1162,19 +1162,19 @@ namespace Ditto
                     }
                     else
                     {
-                        string drivenName = AppDomain.CurrentDomain.FriendlyName;
+                        string fileName = AppDomain.CurrentDomain.FriendlyName;
                         // SPACEREPLACEMENT.Length + 3 is 4, so the name must be longer than four
                         // characters, contain an underscore and end in .exe in any case. For
                         // example, Ditto_ABC123.exe passes.
-                        if (!string.IsNullOrWhiteSpace(drivenName) && drivenName.Length > SPACEREPLACEMENT.Length + 3 && drivenName.Contains(SPACEREPLACEMENT) && drivenName.ToUpperInvariant().EndsWith(".EXE"))
+                        if (!string.IsNullOrWhiteSpace(fileName) && fileName.Length > SPACEREPLACEMENT.Length + 3 && fileName.Contains(SPACEREPLACEMENT) && fileName.ToUpperInvariant().EndsWith(".EXE"))
                         {
-                            Logger.I(TAG, "[UX] [DT] [RMCD] Room code possibly in file name: " + drivenName);
+                            Logger.I(TAG, "[UX] [DT] [RMCD] Room code possibly in file name: " + fileName);
 
                             // Remove .exe
-                            drivenName = drivenName.Substring(0, drivenName.Length - ".EXE".Length);
+                            fileName = fileName.Substring(0, fileName.Length - ".EXE".Length);
 
                             // Strip for sections
-                            var sections = drivenName.Split(new string[] { SPACEREPLACEMENT }, StringSplitOptions.None);
+                            var sections = fileName.Split(new string[] { SPACEREPLACEMENT }, StringSplitOptions.None);
                             if (sections != null && sections.Length > 0)
                             {
                                 Logger.V(TAG, "[UX] [DT] [RMCD] File name has " + sections.Length.ToString() + " parts");
@@ -1246,7 +1246,7 @@ namespace Ditto
                 // happened before the app is loaded.
                 this.UpdateNetworkReachability();
 
-                // Preposulate and connect if an URI was passed.
+                // Prepopulate and connect if an URI was passed.
                 if (!string.IsNullOrEmpty(ConnectCode))
                 {
                     // The welcome controls stay disabled until a config callback or a state change
@@ -2893,7 +2893,7 @@ namespace Ditto
                 switch (DittoSource.SelectedSource.SourceType)
                 {
                     case DittoSource.SourceTypes.App:
-                        DittoNativeInstance.SetSelectedApplication((int)(IntPtr)DittoSource.SelectedSource.ApplicationHwnd, true);
+                        DittoNativeInstance.SetSelectedApplication((int)DittoSource.SelectedSource.ApplicationHwnd, true);
                         ShareSourceToggleButton.IsChecked = true;
                         break;
                     case DittoSource.SourceTypes.Display:
